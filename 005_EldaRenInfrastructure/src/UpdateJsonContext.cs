@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+
+namespace EldaRen.Infrastructure
+{
+    [JsonSerializable(typeof(UpdateManifest))]
+    [JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+    internal partial class UpdateJsonContext : JsonSerializerContext
+    {
+    }
+}
