@@ -92,7 +92,3 @@ public sealed class UpdateService
         catch { return false; }
     }
 }
-
-/// <summary>Kaynak üretimli JSON serileştirici bağlamı.</summary>
-[JsonSerializable(typeof(UpdateManifest))]
-internal partial class UpdateJsonContext : JsonSerializerContext;

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using EldaRen.Core.Models;
 using EldaRen.Infrastructure;
 
 namespace EldaRen.Devices;

@@ -1,8 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using EldaRen.Core.Models;
-using EldaRen.Infrastructure.Services;
 
 namespace EldaRen.Devices.Inpos;
 
@@ -240,7 +238,7 @@ public sealed class InposFiscalService
                 if (slip == 0) return InposResult.Fail("Yazdırılacak son fiş numarası bulunamadı.");
 
                 // EruSDK PrintEruCopy(timeout, format, z, receiptNo) — aynı fişten ikinci nüsha.
-                var err2 = InposNative.Invoke(ctx, "PrintEruCopy", Math.Max(4000u, timeout * 2u), (ushort)1, (ushort)Math.Clamp((int)z, 0, ushort.MaxValue), (ushort)Math.Clamp((int)slip, 0, ushort.MaxValue));
+                var err2 = InposNative.Call(ctx, "PrintEruCopy", Math.Max(4000u, timeout * 2u), (ushort)1, (ushort)Math.Clamp((int)z, 0, ushort.MaxValue), (ushort)Math.Clamp((int)slip, 0, ushort.MaxValue));
                 if (!InposNative.IsNoError(ctx, err2))
                 {
                     // PrintEruCopy başarısızsa PrinterSlip ile son fiş yazdırmayı dene.
