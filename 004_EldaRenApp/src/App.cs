@@ -285,7 +285,7 @@ public partial class App : System.Windows.Application
             {
                 var ev = TrialPolicy.Evaluate(db.Settings.Find("trial.started_at")?.Value,
                                               db.Settings.Find("trial.last_seen")?.Value,
-                                              hasActiveLicense: cache != null,
+                                              hasLicenseCache: cache != null,
                                               DateTime.Today);
                 if (ev.State.IsActive)
                 {
@@ -317,7 +317,7 @@ public partial class App : System.Windows.Application
             {
                 // A licence granted in this window replaces the earlier decision; trial is not
                 // passed on.
-                var licWin = new LicenseWindow(db, license, decision.Reason, blocking: true);
+                var licWin = new LicenseWindow(db, license, decision.Reason, ownDb: true);
                 MainWindow = licWin;
                 var licResult = licWin.ShowDialog();
                 if (licResult == true && licWin.Granted is not null)

@@ -42,10 +42,10 @@ public partial class DashboardView : UserControl
             var today = DateTime.Today;
             var sales = await _service.SalesSummaryAsync(today, today);
             var cash = await _service.CashReportAsync(today, today);
-            var profit = await _service.ProfitReportAsync(today, today);
+            var profit = await _service.ProfitReportAsync(today, today, null);
             var trend = await _service.SalesSummaryAsync(today.AddDays(-13), today);
-            var top = await _service.ProductSalesAsync(today.AddDays(-29), today);
-            var stock = await _service.StockReportAsync();
+            var top = await _service.ProductSalesAsync(today.AddDays(-29), today, null);
+            var stock = await _service.StockReportAsync(null, onlyCritical: true);
 
             // KPI kartları
             KpiPanel.Children.Clear();

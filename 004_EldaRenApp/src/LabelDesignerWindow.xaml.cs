@@ -44,9 +44,9 @@ public partial class LabelDesignerWindow : Window
     private Point _resizeStartMm;           // tutamacın başlangıçtaki konumu (yerel, mm)
 
     private readonly LabelItem _sample = new(
-        ProductId: 0, DisplayName: "Örnek Ürün Adı", Barcode: "869000000001",
-        StockCode: "U00001", Unit: "ADET", Price: 89.90m, VatRate: 20m,
-        Quantity: 1, Discount: 0m, Refund: false);
+        ProductId: 0, Name: "Örnek Ürün Adı", Barcode: "869000000001",
+        Code: "U00001", UnitCode: "ADET", Price: 89.90m, TaxRate: 20m,
+        Quantity: 1, WeightGrams: 0m, IsLocalProduction: false);
 
     /// <param name="selectDesign">Açılışta seçilecek tasarımın adı (ör. listeden gelen).</param>
     public LabelDesignerWindow(string? selectDesign = null)

@@ -45,7 +45,7 @@ public partial class LabelQuickPrintWindow : Window
 
         // If nothing is selected, use the first stored design, and if none are stored, use the
         // built-in default; design is never null.
-        var design = DesignBox.SelectedItem as LabelDesign ?? LabelDesignStore.Load().FirstOrDefault() ?? LabelDesign.Default();
+        var design = DesignBox.SelectedItem as LabelDesign ?? LabelDesignStore.Load().FirstOrDefault() ?? LabelDesign.Default("50 x 30 mm", 50, 30);
         try
         {
             var dialog = new System.Windows.Controls.PrintDialog();

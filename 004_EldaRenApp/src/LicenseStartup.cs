@@ -32,7 +32,7 @@ public static class LicenseStartup
         // Logs only whether an identity exists, never the identity itself.
         FileLogger.Write("License", "verify-config", $"adres={(string.IsNullOrWhiteSpace(server) ? "(varsayılan)" : server)} kimlik-girildi={!string.IsNullOrWhiteSpace(identity)}");
 
-        var client = new LicenseClient(signingSecret, serverUrl: server);
+        var client = new LicenseClient(signingSecret, serverBaseUrl: server);
         FileLogger.Write("License", "verify-start", "Kimlik ile doğrulama başlatıldı (ürün=eldaren).");
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // ConfigureAwait(false) means the code after this may run off the UI thread, so nothing

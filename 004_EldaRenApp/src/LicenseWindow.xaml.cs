@@ -89,7 +89,7 @@ public partial class LicenseWindow : Window
         {
             var secret = _db.Settings.Find("license.signing_secret")?.Value;
             var server = _db.Settings.Find("license.server_url")?.Value;
-            var client = new LicenseClient(string.IsNullOrWhiteSpace(secret) ? "CHANGE_ME_VERIFY_SECRET" : secret, serverUrl: server);
+            var client = new LicenseClient(string.IsNullOrWhiteSpace(secret) ? "CHANGE_ME_VERIFY_SECRET" : secret, serverBaseUrl: server);
             _info = await client.VerifyByIdentityAsync(identity);
             var cache = LicensePolicy.LoadCache();
             // The decision weighs the fresh result against the cached one, so access may be

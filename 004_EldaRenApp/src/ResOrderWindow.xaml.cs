@@ -120,7 +120,7 @@ public partial class ResOrderWindow : Window
         if (dlg.ShowDialog() != true) return;
         try
         {
-            await _quick.AddItemAsync(g.Id, dlg.SelectedProductId);
+            await _quick.AddItemAsync(g.Id, dlg.SelectedProductId, null);
             await LoadQuickAsync();
         }
         catch (EkoValidationException ex)

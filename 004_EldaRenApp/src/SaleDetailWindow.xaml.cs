@@ -80,9 +80,9 @@ public partial class SaleDetailWindow : Window
         {
             // The reprint uses the fiscal document number stored on the sale, which may be null
             // for non-fiscal receipts.
-            var slip = SlipPrinter.SlipText(_db, _sale, adisyon: false, fiscalNo: _sale.FiscalDocumentNo);
+            var slip = SlipPrinter.SlipText(_db, _sale, infoMode: false, fiscalDocNo: _sale.FiscalDocumentNo);
             SlipPrinter.Print(_db, SlipPrinter.SlipDocument(slip), "printer.receipt", $"Fiş {_sale.ReceiptNumber} (80mm)",
-                titleRound: true, reason: "adisyon");
+                pageWidthFromDialog: true, preferredQueueName: "adisyon");
         }
         catch (Exception ex)
         {
@@ -136,7 +136,7 @@ public partial class SaleDetailWindow : Window
 
             // A4 goes to the printer.a4 setting and the 80 mm slip to printer.receipt; each button
             // picks its own printer.
-            SlipPrinter.Print(_db, doc, "printer.a4", $"Fiş {_sale.ReceiptNumber} (A4)", titleRound: false);
+            SlipPrinter.Print(_db, doc, "printer.a4", $"Fiş {_sale.ReceiptNumber} (A4)", pageWidthFromDialog: false);
         }
         catch (Exception ex)
         {

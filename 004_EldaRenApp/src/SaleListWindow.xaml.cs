@@ -160,7 +160,7 @@ public partial class SaleListWindow : Window
         // settings, not from the database.
         var text = ReceiptTextBuilder.Build(sale, header!, _db.Settings.Find("shop.address")?.Value,
             _db.Settings.Find("shop.phone")?.Value, _db.Settings.Find("pos.terminal_no")?.Value ?? "1",
-            btw.Enabled, sale.FiscalDocumentNo, receiptFooter: _db.Settings.Find("receipt.footer")?.Value?.Trim());
+            btw.Enabled, sale.FiscalDocumentNo, footerMessage: _db.Settings.Find("receipt.footer")?.Value?.Trim());
         new ReceiptPreviewWindow(text) { Owner = this }.ShowDialog();
     }
 

@@ -1051,11 +1051,11 @@ public partial class SaleView : UserControl
     {
         if (BlockReturnSplit("parçalı ödeme")) return;
         if (!EnsureCart()) return;
-        var win = new PaymentWindow(Grand(), _customerId != null, PayLimitBalance(), _cartDiscount, _discountIsPercent)
+        var win = new PaymentWindow(Grand(), _customerId != null, null, _cartDiscount, _discountIsPercent, PayLimitBalance())
         { Owner = Window.GetWindow(this) };
         if (win.ShowDialog() != true || win.Payments.Count == 0) return;
         SyncDiscount(win);
-        await CompleteAsync(win.Payments, win.CartDiscount + win.OkcFeeUsed);
+        await CompleteAsync(win.Payments, win.CartDiscount);
     }
 
     private async void Credit_Click(object sender, RoutedEventArgs e)
@@ -1076,14 +1076,13 @@ public partial class SaleView : UserControl
     {
         if (!EnsureCart()) return;
 
-        var payWin = new PaymentWindow(Grand(), _customerId != null, PayLimitBalance(), _cartDiscount, _discountIsPercent)
+        var payWin = new PaymentWindow(Grand(), _customerId != null, method, _cartDiscount, _discountIsPercent, PayLimitBalance())
         {
-            Owner = Window.GetWindow(this),
-            PrefillMethod = method
+            Owner = Window.GetWindow(this)
         };
         if (payWin.ShowDialog() != true || payWin.Payments.Count == 0) return;
         SyncDiscount(payWin);   // payment page's discount controls win
-        await CompleteAsync(payWin.Payments, payWin.CartDiscount + payWin.OkcFeeUsed);
+        await CompleteAsync(payWin.Payments, payWin.CartDiscount);
     }
 
     private async Task CompleteReturnAsync(string refundMethod)

@@ -39,9 +39,9 @@ public static class SlipPrinter
             shopAddress: db.Settings.Find("shop.address")?.Value,
             shopPhone: db.Settings.Find("shop.phone")?.Value,
             terminalNo: db.Settings.Find("pos.terminal_no")?.Value ?? "1",
-            fiscal: !infoMode,
-            fiscalDocNo: fiscalDocNo,
-            customFooter: db.Settings.Find("receipt.footer")?.Value?.Trim());
+            okcEnabled: !infoMode,
+            okcDocumentNo: fiscalDocNo,
+            footerMessage: db.Settings.Find("receipt.footer")?.Value?.Trim());
         return text;
     }
 

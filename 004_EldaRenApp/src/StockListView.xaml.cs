@@ -258,6 +258,19 @@ public partial class StockListView : UserControl
 
     private void Grid_ColumnReordered(object sender, DataGridColumnEventArgs e) => SaveColumnLayout();
 
+    /// <summary>
+    /// Walks up from the element to the nearest ancestor of type T, through the visual tree and,
+    /// for non-visual elements such as a Run, the logical tree; null when there is none.
+    /// </summary>
+    private static T? FindParent<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element != null && element is not T)
+            element = element is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(element)
+                : LogicalTreeHelper.GetParent(element);
+        return element as T;
+    }
+
     // Sütun başlığını listenin dışına sürükleyip bırakınca gizler
     private System.Windows.Controls.DataGridColumn? _dragColumn;
     private Point _dragStart;
@@ -473,7 +486,7 @@ public partial class StockListView : UserControl
         // A null result means the dialog was cancelled; zero is allowed and negatives are refused
         // below.
         var value = TouchNumberDialog.Ask(Window.GetWindow(this) ?? throw new InvalidOperationException(),
-            $"{rows.Count} ürün için asgari stok", decimals: 2);
+            $"{rows.Count} ürün için asgari stok", maxDecimals: 2);
         if (value == null) return;
         if (value < 0)
         {
