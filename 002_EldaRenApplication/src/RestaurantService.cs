@@ -526,6 +526,8 @@ public sealed class RestaurantService
         }
 
         db.ResOrderItems.Remove(item);
+        // A deleted row stays in the loaded collection until the save, so it is taken out before the totals.
+        order.Items.Remove(item);
         Recalc(order);
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
     }

@@ -70,11 +70,13 @@ public sealed class SaleService
                 cartLines.Add(new CartLine(line.Quantity, unit, product.TaxRate, line.DiscountAmount));
             }
 
-            // Every method except VERESIYE counts here, including CARD and LIMIT. This sum also
-            // drives the change calculation in CalculateCart.
+            // Every method except VERESIYE counts here, including CARD and LIMIT.
             var paidCash = payments.Where(p => p.Method != "VERESIYE").Sum(p => p.Amount);
             if (cartDiscount < 0) throw new EkoValidationException("İskonto negatif olamaz.");
-            var totals = MoneyCalculationService.CalculateCart(cartLines, cartDiscount, paidCash);
+            // Change comes from what was handed over: Amount is the part applied to the sale,
+            // ReceivedAmount the money given (e.g. 18 applied from 20 cash gives 2 change).
+            var tendered = payments.Where(p => p.Method != "VERESIYE").Sum(p => Math.Max(p.Amount, p.ReceivedAmount));
+            var totals = MoneyCalculationService.CalculateCart(cartLines, cartDiscount, tendered);
 
             var veresiye = payments.Where(p => p.Method == "VERESIYE").Sum(p => p.Amount);
             if (veresiye > 0 && customer is null)

@@ -63,9 +63,9 @@ public static class StockImportFields
     public static string NormalizeHeader(string? value)
     {
         // Spaces, "_", "-", "%" and "." are removed, so "Satış Fiyatı" and "satis_fiyati" both
-        // become "satisfiyati".
+        // become "satisfiyati". ToLowerInvariant leaves "İ" as it is, so it is mapped by hand.
         return (value ?? string.Empty).Trim().ToLowerInvariant()
-            .Replace("ı", "i").Replace("ğ", "g").Replace("ü", "u").Replace("ş", "s").Replace("ö", "o").Replace("ç", "c")
+            .Replace("İ", "i").Replace("ı", "i").Replace("ğ", "g").Replace("ü", "u").Replace("ş", "s").Replace("ö", "o").Replace("ç", "c")
             .Replace(" ", "").Replace("_", "").Replace("-", "").Replace("%", "").Replace(".", "");
     }
 

@@ -29,8 +29,6 @@ public sealed class Product
     public bool IsWeighted { get; set; }
     public string? Description { get; set; }
     public string? ImagePath { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public DateTime UpdatedAt { get; set; }
     /// <summary>Optimistic concurrency: her kayıtta bir artar.</summary>
     public int Version { get; set; }
 

@@ -383,7 +383,21 @@ public static class EkoDatabase
         // On a first run with no database file there is nothing to preserve, and the emergency
         // copy is skipped.
         if (File.Exists(AppPaths.DatabaseFile))
+        {
+            // WAL'daki son kayıtlar önce ana dosyaya işlenir: acil durum kopyası eksiksiz olur ve açık
+            // bağlantılar kapanırken eski sayfaları geri yüklenen dosyanın üstüne yazamaz. Bozuk bir
+            // dosya bunu yapamaz; geri yükleme yine de sürer.
+            try
+            {
+                using var ctx = new EkoDbContext(AppPaths.DatabaseFile);
+                ctx.Database.ExecuteSqlRaw("PRAGMA wal_checkpoint(TRUNCATE);");
+            }
+            catch (SqliteException ex)
+            {
+                FileLogger.Write("Database", "restore-checkpoint", ex.Message);
+            }
             File.Copy(AppPaths.DatabaseFile, emergency, overwrite: true);
+        }
         // Pooled connections keep the database file open; clearing the pools lets File.Copy
         // replace it. The -wal and -shm files beside the database are not touched here.
         SqliteConnection.ClearAllPools();
