@@ -6,7 +6,7 @@ namespace EldaRen.GarsonApi;
 
 public static class GarsonOwnership
 {
-    public static async Task DenyUnlessOwnerAsync(EkoDbContext db, string ownerWaiterName, string? userName)
+    public static async Task DenyUnlessOwnerAsync(EkoDbContext db, string? ownerWaiterName, string? userName)
     {
         var owner = (ownerWaiterName ?? string.Empty).Trim();
         // A bill with no recorded opener may be changed by anyone.

@@ -2,6 +2,7 @@ using EldaRen.Core;
 using EldaRen.Infrastructure;
 using EldaRen.Persistence;
 using Microsoft.EntityFrameworkCore;
+using EldaRen.TestSupport;
 using Xunit;
 
 namespace EldaRen.Application.Tests;

@@ -1,22 +1,13 @@
-using System.Runtime.CompilerServices;
 using EldaRen.Application;
 using EldaRen.Core;
 using EldaRen.Persistence;
 using Microsoft.Data.Sqlite;
+using EldaRen.TestSupport;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EldaRen.Application.Tests;
-
-internal static class TestEnvironment
-{
-    internal static readonly string Root = Path.Combine(Path.GetTempPath(), "eldaren-apptests-" + Guid.NewGuid().ToString("N"));
-
-    /// <summary>Bu test derlemesi kendi boş veri klasöründe çalışır.</summary>
-    [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("ELDAREN_DATA_DIR", Root);
-}
 
 /// <summary>Her test, programın yaptığı gibi EkoDatabase.Open() ile dosyasız boş bir klasörden başlar.</summary>
 public abstract class DbTest : IDisposable

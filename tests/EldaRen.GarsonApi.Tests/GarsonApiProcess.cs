@@ -1,0 +1,6 @@
+using EldaRen.TestSupport;
+
+namespace EldaRen.GarsonApi.Tests;
+
+/// <summary>Garson API, README'deki komutla ayrı süreçte.</summary>
+public sealed class GarsonApiProcess() : ChildProgram("001_EldaRenGarsonApi", "/health");
