@@ -20,6 +20,7 @@ public partial class CustomerCardWindow : Window
         _service = service;
         // A new card defaults to index 1, "Satıcı". Loading an entity overrides this below.
         CustomerType.SelectedIndex = 1; // Satıcı varsayılan
+        Limit.Text = 0m.ToString("N2");
         if (entity is null) return;
         _model.Id = entity.Id;
         // Version is copied from the loaded entity and sent back with the save. The service
@@ -60,17 +61,9 @@ public partial class CustomerCardWindow : Window
             _model.TaxOffice = TaxOffice.Text;
             _model.TaxNumber = TaxNumber.Text;
             _model.IdentityNumber = Identity.Text;
-            // The current culture is tried first, then the invariant culture. With tr-TR,
-            // "1.500,00" parses in the first try. "1500.00" fails the Turkish reading and parses
-            // in the second.
-            if (!decimal.TryParse(Limit.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var limit)
-                && !decimal.TryParse(Limit.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out limit))
-            {
-                // A validation failure is shown as a plain message without logging. Any other
-                // error is logged and the user is told nothing was written.
-                throw new EldaRen.Core.EkoValidationException("Limit sayı olmalı.");
-            }
-            _model.CreditLimit = limit;
+            // Read as in the stock import: "1.500,00" and "1500.00" both give 1 500,00. A bad
+            // number is a validation failure, shown as a plain message without logging.
+            _model.CreditLimit = StockImportFields.ParseDecimal(Limit.Text, "Limit");
             _model.CardNo = CardNo.Text;
             _model.Description = Description.Text;
             _model.IsActive = IsActive.IsChecked == true;

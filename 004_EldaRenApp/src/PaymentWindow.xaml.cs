@@ -63,7 +63,6 @@ public partial class PaymentWindow
         else
         {
             _cash = Payable();
-            _given = Payable();
             _lastBox = "cash";
         }
 
@@ -220,8 +219,8 @@ public partial class PaymentWindow
         // The 0.005 tolerance absorbs rounding to two decimals.
         if (remaining <= 0.005m)
         {
-            // Change is measured against the whole payable, not only the cash part.
-            decimal change = MoneyCalculationService.Round(Math.Max(0, _given - payable));
+            // Change is measured against the applied cash, as Ok_Click books it.
+            decimal change = MoneyCalculationService.Round(Math.Max(0, _given - cash));
             StateText.Text = $"Para üstü: {change:N2} TL";
         }
         else
@@ -254,7 +253,7 @@ public partial class PaymentWindow
 
         // Compares against the applied cash, so excess cash entered does not require more tendered
         // money.
-        if (_cash > 0 && _given + 0.005m < cash)
+        if (_given > 0 && _given + 0.005m < cash)
         {
             System.Windows.MessageBox.Show("Verilen para, nakit tutardan küçük olamaz.", "QuaveVel Eko",
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);

@@ -32,7 +32,7 @@ public sealed class CartRow : INotifyPropertyChanged
     /// Computed on every read from the current quantity, price and discount, so it never goes
     /// stale.
     /// </summary>
-    public decimal Total => MoneyCalculationService.LineGross(Quantity, UnitPrice, Discount);
+    public decimal Total => MoneyCalculationService.LineGross(Math.Abs(Quantity), UnitPrice, Discount);
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void Changed([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));

@@ -102,7 +102,7 @@ public partial class SaleDetailWindow : Window
                 $"SATIŞ FİŞİ — {_sale.ReceiptNumber} • {_sale.OccurredAt:dd.MM.yyyy HH:mm}"))
                 { FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center });
             doc.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(
-                $"Müşteri: {_customerName}   •   Durum: {_sale.Status}"))
+                $"Müşteri: {_customerName}   •   Durum: {StatusLabel(_sale.Status)}"))
                 { TextAlignment = TextAlignment.Center });
 
             var table = new System.Windows.Documents.Table { CellSpacing = 0 };

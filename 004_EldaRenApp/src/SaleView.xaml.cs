@@ -435,7 +435,7 @@ public partial class SaleView : UserControl
             if (targetItemId is { } wanted)
             {
                 var idx = items.FindIndex(x => x.ItemId == wanted);
-                if (idx >= 0) to = idx;   // either direction: drop lands on the target tile's slot
+                if (idx >= 0) to = idx >= from ? idx + 1 : idx;   // either direction: drop lands on the target tile's slot
             }
             items.Insert(to, moved);
             await _quick.ReorderAsync(g.Id, items.Select(x => x.ItemId).ToList());
@@ -606,7 +606,7 @@ public partial class SaleView : UserControl
             UnitPrice = product.SalePrice
         });
         RefreshTotals();
-        Grid.SelectedItem = _cart[^1];
+        Grid.SelectedItem = existing ?? _cart[^1];
     }
 
     private async Task<decimal?> TryReadWeightAsync()
@@ -1051,7 +1051,7 @@ public partial class SaleView : UserControl
     {
         if (BlockReturnSplit("parçalı ödeme")) return;
         if (!EnsureCart()) return;
-        var win = new PaymentWindow(Grand(), _customerId != null, null, _cartDiscount, _discountIsPercent, PayLimitBalance())
+        var win = new PaymentWindow(GrossGrand(), _customerId != null, null, _cartDiscount, _discountIsPercent, PayLimitBalance())
         { Owner = Window.GetWindow(this) };
         if (win.ShowDialog() != true || win.Payments.Count == 0) return;
         SyncDiscount(win);
@@ -1069,14 +1069,14 @@ public partial class SaleView : UserControl
             return;
         }
         var grand = Grand();
-        await CompleteAsync(new List<PaymentInput> { new("VERESIYE", grand, 0) });
+        await CompleteAsync(new List<PaymentInput> { new("VERESIYE", grand, 0) }, ScreenDiscount());
     }
 
     private async Task PayAsync(string method)
     {
         if (!EnsureCart()) return;
 
-        var payWin = new PaymentWindow(Grand(), _customerId != null, method, _cartDiscount, _discountIsPercent, PayLimitBalance())
+        var payWin = new PaymentWindow(GrossGrand(), _customerId != null, method, _cartDiscount, _discountIsPercent, PayLimitBalance())
         {
             Owner = Window.GetWindow(this)
         };
@@ -1091,7 +1091,7 @@ public partial class SaleView : UserControl
         var lines = _cart.Select(r => new SaleLineInput(r.ProductId, Math.Abs(r.Quantity), r.UnitPrice, r.Discount)).ToList();
         try
         {
-            var result = await _sales.ReturnAsync(lines, refundMethod, _customerId, _username, _cartDiscount);
+            var result = await _sales.ReturnAsync(lines, refundMethod, _customerId, _username, ScreenDiscount());
             _cart.Clear();
             _cartDiscount = 0;   // aynı tutarın ikinci iadede de uygulanması biter
             ClearCustomer();
@@ -1136,7 +1136,7 @@ public partial class SaleView : UserControl
     private decimal GrossGrand()
     {
         var t = MoneyCalculationService.CalculateCart(
-            _cart.Select(r => new CartLine(r.Quantity, r.UnitPrice, r.TaxRate, r.Discount)));
+            _cart.Select(r => new CartLine(Math.Abs(r.Quantity), r.UnitPrice, r.TaxRate, r.Discount)));
         return t.GrandTotal;
     }
 

@@ -42,7 +42,7 @@ public static class FiscalPayments
         // refused.
         if (over > 0.005m)
             return Normalized.Fail(
-                $"Kart/diğer ödeme ({netTotal + diff:N2} TL) satış toplamını ({netTotal:N2} TL) aşıyor. " +
+                $"Kart/diğer ödeme ({netTotal + over:N2} TL) satış toplamını ({netTotal:N2} TL) aşıyor. " +
                 $"Kart tutarını düzeltip tekrar deneyin.");
 
         // Cash entries reduced to zero are removed so they are not sent to the device.

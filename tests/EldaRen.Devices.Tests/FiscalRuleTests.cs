@@ -35,6 +35,11 @@ public class FiscalRuleTests
         Assert.Equal(ok, result.Message.Length == 0);
     }
 
+    [Fact]
+    public void RefusedOverpaymentNamesTheNonCashAmount() =>
+        Assert.StartsWith($"Kart/diğer ödeme ({110m:N2} TL)",
+            FiscalPayments.Normalize(100m, [new("CARD", 110m), new("CASH", 5m)]).Message);
+
     [Theory]
     [InlineData("Cihaz zaman aşımı", true)]
     [InlineData("BAĞLANTI HATASI", true)]

@@ -97,13 +97,13 @@ public sealed class InposFiscalService
             .Replace(" ", "").Replace("-", "").Replace("_", "").Replace("/", "");
 
     /// <summary>
-    /// Only "kart" and "pos" trigger the card wait. A method folded to "creditcard" maps to
-    /// CreditCardPayment in MapPayment but does not start WaitCardApproval here.
+    /// Card methods as OkcErrors.IsCardMethod reads them (e.g. "CARD", "kart") and "pos" trigger
+    /// the card wait.
     /// </summary>
     static bool NeedsCardWait(string? method)
     {
         var k = Fold(method);
-        return k.Contains("kart") || k.Contains("pos");
+        return OkcErrors.IsCardMethod(method) || k.Contains("pos");
     }
 
     public InposResult TestConnection(InposDeviceSettings s)
