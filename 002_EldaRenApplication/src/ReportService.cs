@@ -57,11 +57,11 @@ public sealed class ReportService
     public async Task<ReportResult> SalesSummaryAsync(DateTime? from, DateTime? to, CancellationToken ct = default)
     {
         var (f, t) = Range(from, to);
-        // All sales are loaded and split in memory. Completed sales count toward turnover; every
-        // other status, including returns, is counted in the "İptal" line.
+        // All sales are loaded and split in memory. Completed sales count toward turnover;
+        // cancelled sales are counted in the "İptal" line and returns in neither.
         var all = await db.Sales.AsNoTracking().ToListAsync(ct).ConfigureAwait(false);
         var sales = all.Where(s => s.Status == "COMPLETED" && InRange(s.OccurredAt, f, t)).ToList();
-        var voided = all.Where(s => s.Status != "COMPLETED" && InRange(s.OccurredAt, f, t)).ToList();
+        var voided = all.Where(s => s.Status == "CANCELLED" && InRange(s.OccurredAt, f, t)).ToList();
 
         var dt = new System.Data.DataTable();
         dt.Columns.Add("Tarih", typeof(string));
@@ -256,7 +256,7 @@ public sealed class ReportService
         foreach (var g in rows.GroupBy(p => p.Method).OrderByDescending(g => g.Sum(x => x.Amount)))
             dt.Rows.Add(
                 g.Key switch { "CASH" => "Nakit", "CARD" => "Kart", "LIMIT" => "Limit", "VERESIYE" => "Veresiye (tahsil yok)", _ => g.Key },
-                g.Count(), R2(g.Sum(x => x.Amount)));
+                g.Count(), DayEndService.NetPaymentTotal(g, _ => true));
 
         // Collection leaves out credit-sale ("VERESIYE") amounts and refunds; "LIMIT" payments are
         // included.

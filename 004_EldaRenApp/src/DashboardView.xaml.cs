@@ -49,11 +49,11 @@ public partial class DashboardView : UserControl
 
             // KPI kartları
             KpiPanel.Children.Clear();
-            AddKpi("BUGÜNKÜ CİRO", $"{sl(sales, "Genel toplam"):N2} TL", 0,
+            AddKpi("BUGÜNKÜ CİRO", $"{sl(sales, "Ciro"):N2} TL", 0,
                 $"{sales.Table.Rows.Count} gün • {sl(sales, "Satış adedi"):N0} satış");
-            AddKpi("BUGÜNKÜ KÂR", $"{sl(profit, "Toplam kâr"):N2} TL", 1,
-                "Marj %" + (profit.Summary.FirstOrDefault(s => s.Label == "Marj").Value ?? "-"));
-            AddKpi("ORT. SEPET", $"{sl(sales, "Ortalama fiş"):N2} TL", 2, "bugün");
+            AddKpi("BUGÜNKÜ KÂR", $"{sl(profit, "Brüt kâr"):N2} TL", 1,
+                "Marj " + (profit.Summary.FirstOrDefault(s => s.Label == "Marj").Value ?? "-"));
+            AddKpi("ORT. SEPET", $"{sl(sales, "Ort. sepet"):N2} TL", 2, "bugün");
             AddKpi("KRİTİK STOK", $"{stock.Table.Rows.Count} çeşit", 3, "tamamlanacak sayım");
 
             // 3D GRAFİKLER

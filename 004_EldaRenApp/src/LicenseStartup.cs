@@ -43,7 +43,7 @@ public static class LicenseStartup
         return info;
     }
 
-    private static string ResolveSigningSecret(EkoDbContext db)
+    internal static string ResolveSigningSecret(EkoDbContext db)
     {
         try
         {

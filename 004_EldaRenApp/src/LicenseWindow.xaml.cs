@@ -55,10 +55,8 @@ public partial class LicenseWindow : Window
 
         // Modül durumları
         var okc = _info.OkcModule;
-        // A module that is active and has no expiry date is shown as yearly here, while the other
-        // modules show it as unlimited.
         Okc.Text = okc.IsActive
-            ? (okc.ExpiresAt is { } ooe ? (!okc.IsExpired ? $"Aktif • {okc.RemainingDays} gün kaldı (bitiş: {ooe.ToLocalTime():dd.MM.yyyy})" : "Aktif • Süresi dolmuş!") : "Aktif (yıllık)")
+            ? (okc.ExpiresAt is { } ooe ? (!okc.IsExpired ? $"Aktif • {okc.RemainingDays} gün kaldı (bitiş: {ooe.ToLocalTime():dd.MM.yyyy})" : "Aktif • Süresi dolmuş!") : "Aktif (süresiz)")
             : "Pasif";
 
         var ekores = _info.EkoresModule;
@@ -74,10 +72,6 @@ public partial class LicenseWindow : Window
 
     private static string ShortId(string? id) => string.IsNullOrWhiteSpace(id) ? "-" : (id.Length <= 12 ? id : id.Substring(0, 12) + "…");
 
-    /// <summary>
-    /// This uses only the database secret, not eko-settings.json, so it may sign differently from
-    /// the startup check.
-    /// </summary>
     private async void Verify_Click(object sender, RoutedEventArgs e)
     {
         string identity = IdentityBox.Text.Trim();
@@ -87,9 +81,8 @@ public partial class LicenseWindow : Window
         IsEnabled = false;
         try
         {
-            var secret = _db.Settings.Find("license.signing_secret")?.Value;
             var server = _db.Settings.Find("license.server_url")?.Value;
-            var client = new LicenseClient(string.IsNullOrWhiteSpace(secret) ? "CHANGE_ME_VERIFY_SECRET" : secret, serverBaseUrl: server);
+            var client = new LicenseClient(LicenseStartup.ResolveSigningSecret(_db), serverBaseUrl: server);
             _info = await client.VerifyByIdentityAsync(identity);
             var cache = LicensePolicy.LoadCache();
             // The decision weighs the fresh result against the cached one, so access may be

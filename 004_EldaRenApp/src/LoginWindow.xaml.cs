@@ -267,17 +267,14 @@ public partial class LoginWindow : Window
     private async void PassBox_Tap(object sender, MouseButtonEventArgs e)
     {
         // Sanal sayı tuşu aç; Tamam'da kutuya yaz ve giriş dene.
-        var typed = TouchNumberDialog.AskPassword(this, "Şifre");
-        if (typed is null)
+        var s = TouchNumberDialog.AskPassword(this, "Şifre");
+        if (s is null)
         {
             // İptal → kutu odağa, sanal klavye açılır
             PassBox.Focus();
             TouchKeyboard.Open(this);
             return;
         }
-        // The keypad returns a number, which is formatted with the invariant culture. Leading
-        // zeros typed on the keypad are not kept.
-        var s = typed.Value.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
         // With the guard set, the assignment below does not start its own silent attempt, so only
         // the non-silent call that follows runs.
         _syncPass = true;

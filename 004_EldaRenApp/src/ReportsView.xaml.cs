@@ -302,11 +302,13 @@ public partial class ReportsView : UserControl
             e.Column = new DataGridTextColumn
             {
                 Header = e.Column.Header,
-                Binding = new System.Windows.Data.Binding(e.PropertyName)
+                // Row indexer path: a raw path reads the dot in "Ort. Sepet" / "Min." as a property step.
+                Binding = new System.Windows.Data.Binding($"[{e.PropertyName}]")
                 {
                     StringFormat = "N2",
                     ConverterCulture = Tr,
                 },
+                SortMemberPath = e.PropertyName,
                 MinWidth = 110,
                 Width = wide ? 170 : 120,
             };

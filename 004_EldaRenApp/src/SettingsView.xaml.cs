@@ -122,8 +122,10 @@ namespace EldaRen.App
                         "Lisans doğrulandı. Değişikliğin uygulanması için program yeniden başlatılsın mı?",
                         "QuaveVel Eko", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    // Closing the host window is how the restart is triggered; this method does
-                    // not relaunch the program itself.
+                    // A new instance is started, then closing the host window ends this one.
+                    var exe = Environment.ProcessPath;
+                    if (!string.IsNullOrEmpty(exe))
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = true });
                     Window.GetWindow(this)?.Close();
                 }
             }
@@ -335,12 +337,11 @@ namespace EldaRen.App
         private async void InposReadVat_Click(object sender, RoutedEventArgs e)
         {
             OkcStatus.Text = "Kısım bilgileri okunuyor...";
-            // The VAT section read runs on a worker thread, so the UI stays responsive while the
-            // device answers. ReadOkc runs inside the lambda, which means the form controls are
-            // read from that worker thread.
+            // The form is read on the UI thread; only the device call runs on a worker thread, so
+            // the UI stays responsive while the device answers.
+            var settings = EldaRen.Devices.Inpos.InposDeviceSettings.FromOkc(ReadOkc());
             var (ok, message, sections) = await System.Threading.Tasks.Task.Run(() =>
-                new EldaRen.Devices.Inpos.InposFiscalService().ReadVatSections(
-                    EldaRen.Devices.Inpos.InposDeviceSettings.FromOkc(ReadOkc())));
+                new EldaRen.Devices.Inpos.InposFiscalService().ReadVatSections(settings));
             if (!ok) { OkcStatus.Text = message; return; }
             // Each section is logged one by one so the list can still be found in the log after
             // the dialog closes.

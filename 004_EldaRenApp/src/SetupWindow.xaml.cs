@@ -57,6 +57,7 @@ public partial class SetupWindow : Window
 
             Set("shop.name", ShopName.Text.Trim());
             Set("license.identity_no", IdentityNo.Text.Trim());
+            Set("pos.terminal_no", TerminalNo.Text.Trim());
             // Both trial dates start as today's local date in sortable yyyy-MM-dd form, for
             // example 2024-03-05, so the trial length reads as zero days at setup.
             var today = DateTime.Today.ToString("yyyy-MM-dd");
@@ -69,8 +70,6 @@ public partial class SetupWindow : Window
                 Enabled = OkcEnabled.IsChecked == true && OkcBrand.SelectedItem as string != "YOK",
                 Brand = OkcBrand.SelectedItem as string ?? "YOK" });
 
-            // The TerminalNo box is never saved here, so this log line only shows a terminal
-            // number if a pos.terminal_no row already exists.
             FileLogger.Write("App", "setup", $"İlk kurulum tamamlandı (kasa {_db.Settings.Find("pos.terminal_no")?.Value}).");
             DialogResult = true;
             Close();

@@ -35,7 +35,7 @@ public partial class TouchNumberDialog : System.Windows.Window
         _password = password;
         // Initial 12.5 with two decimals gives "12.5"; with zero decimals the fraction is cut, so
         // 12.9 gives "12".
-        _buffer = maxDecimals > 0
+        _buffer = password ? string.Empty : maxDecimals > 0
             ? initial.ToString("0." + new string('#', maxDecimals), CultureInfo.InvariantCulture)
             : decimal.Truncate(initial).ToString("0", CultureInfo.InvariantCulture);
         Display.Text = Format();
@@ -48,10 +48,10 @@ public partial class TouchNumberDialog : System.Windows.Window
         return dlg.ShowDialog() == true ? dlg.Value : null;
     }
 
-    public static decimal? AskPassword(Window owner, string title)
+    public static string? AskPassword(Window owner, string title)
     {
         var dlg = new TouchNumberDialog(title, 0, 0, password: true) { Owner = owner };
-        return dlg.ShowDialog() == true ? dlg.Value : null;
+        return dlg.ShowDialog() == true ? dlg._buffer : null;
     }
 
     private string Format()
@@ -61,7 +61,7 @@ public partial class TouchNumberDialog : System.Windows.Window
         if (intPart.Length == 0) intPart = "0";
         // Password mode shows one dot per entered digit and at least one, never the digits
         // themselves.
-        if (_password) return new string('•', Math.Max(1, intPart.Length + (parts.Length > 1 ? parts[1].Length : 0)));
+        if (_password) return new string('•', Math.Max(1, _buffer.Length));
 
         string grouped;
         // Only the integer part is grouped in tr-TR style, e.g. buffer "12345.6" shows as
@@ -94,7 +94,7 @@ public partial class TouchNumberDialog : System.Windows.Window
             var digit = key == "00" ? "00" : key; // çift sıfır tek basışta
             // A leading "00" on a fresh or zero buffer just leaves "0", so no run of leading zeros
             // builds up.
-            if (_fresh || _buffer == "0")
+            if (!_password && (_fresh || _buffer == "0"))
             {
                 _buffer = digit == "00" ? "0" : digit;
             }
@@ -115,18 +115,18 @@ public partial class TouchNumberDialog : System.Windows.Window
 
     private void Back_Click(object sender, RoutedEventArgs e)
     {
-        _buffer = _buffer.Length > 1 ? _buffer[..^1] : "0";
+        _buffer = _buffer.Length > 1 ? _buffer[..^1] : _password ? string.Empty : "0";
         // Removing the last fractional digit also strips the dangling separator, so "5.3" becomes
         // "5".
         if (_buffer.EndsWith('.')) _buffer = _buffer[..^1];
-        if (_buffer.Length == 0) _buffer = "0";
+        if (_buffer.Length == 0 && !_password) _buffer = "0";
         _fresh = false;
         Display.Text = Format();
     }
 
     private void Clear_Click(object sender, RoutedEventArgs e)
     {
-        _buffer = "0";
+        _buffer = _password ? string.Empty : "0";
         _fresh = true;
         Display.Text = Format();
     }

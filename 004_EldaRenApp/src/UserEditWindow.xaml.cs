@@ -68,9 +68,10 @@ public partial class UserEditWindow : Window
             }
         }
 
-        // Runs after the role is selected so boxes start disabled for admins; the checkbox Click
-        // handler calls it too.
+        // Runs after the role is selected so boxes start disabled for admins; the role box and the
+        // checkbox Click handlers call it too.
         ApplyRoleRule();
+        RoleBox.SelectionChanged += (_, _) => ApplyRoleRule();
     }
 
     /// <summary>Yönetici rolü seçilince izin kutucukları gösterilmez — yönetici her şeyi görür.</summary>
@@ -103,11 +104,9 @@ public partial class UserEditWindow : Window
                     throw new EkoValidationException("Şifreler eşleşmiyor.");
                 var created = await _service.CreateAsync(UsernameBox.Text, DisplayBox.Text,
                     PasswordBox.Password, role, PhoneBox.Text, IdentityBox.Text);
-                // CreateAsync takes no permissions, so a non-admin user gets a second call to
-                // store the checked modules; admins skip it because they see every menu.
-                if (role != "ADMIN")
-                    await _service.UpdateUserAsync(created.Id, DisplayBox.Text.Trim(), role,
-                        ActiveBox.IsChecked == true, perms, _actorId);
+                // CreateAsync takes no permissions or active flag, so a second call stores them.
+                await _service.UpdateUserAsync(created.Id, DisplayBox.Text.Trim(), role,
+                    ActiveBox.IsChecked == true, perms, _actorId);
             }
             else
             {

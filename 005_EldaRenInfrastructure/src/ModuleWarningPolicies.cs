@@ -5,8 +5,6 @@ namespace EldaRen.Infrastructure;
 /// <summary>Restoran (EkoRes) modülü süresi bitmeden 7 gün kala uyarı kuralı; ÖKC'ninkiyle aynıdır.</summary>
 public static class EkoresWarningPolicy
 {
-    public const string LastShownKey = "ekores.warning_last_shown";
-
     public static bool ShouldWarn(ModuleGrant module, string? lastShownDate, DateTime today)
         => OkcWarningPolicy.ShouldWarn(module, lastShownDate, today);
 
@@ -18,8 +16,6 @@ public static class EkoresWarningPolicy
 /// <summary>Garson (EkoGarson) modülü süresi bitmeden 7 gün kala uyarı kuralı; ÖKC'ninkiyle aynıdır.</summary>
 public static class EkogarsonWarningPolicy
 {
-    public const string LastShownKey = "ekogarson.warning_last_shown";
-
     public static bool ShouldWarn(ModuleGrant module, string? lastShownDate, DateTime today)
         => OkcWarningPolicy.ShouldWarn(module, lastShownDate, today);
 

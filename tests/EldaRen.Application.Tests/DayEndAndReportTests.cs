@@ -42,7 +42,7 @@ public class DayEndAndReportTests : DbTest
         string Tl(decimal v) => $"{v:N2} TL";
 
         var sales = await reports.SalesSummaryAsync(null, null);
-        Assert.Equal(("2", Tl(30m), $"2 adet / {Tl(20m)}"), (Value(sales, "Satış adedi"), Value(sales, "Ciro"), Value(sales, "İptal")));
+        Assert.Equal(("2", Tl(30m), $"1 adet / {Tl(30m)}"), (Value(sales, "Satış adedi"), Value(sales, "Ciro"), Value(sales, "İptal")));
         var product = (await reports.ProductSalesAsync(null, null, "ürün")).Table.Rows[0];
         Assert.Equal((3m, 30m), ((decimal)product["Miktar"], (decimal)product["Ciro"]));
         var stock = (await reports.StockReportAsync(null, onlyCritical: false)).Table.Rows[0];
@@ -50,6 +50,7 @@ public class DayEndAndReportTests : DbTest
         Assert.Equal(Tl(6m), Value(await reports.CustomerReportAsync(null), "Toplam bakiye"));
         var cash = await reports.CashReportAsync(null, null);
         Assert.Equal((Tl(24m), Tl(10m), Tl(6m)), (Value(cash, "Tahsilat"), Value(cash, "İade"), Value(cash, "Veresiye")));
+        Assert.Equal(10m, (decimal)cash.Table.Select("Yöntem = 'Nakit'").Single()["Tutar"]);
         var profit = await reports.ProfitReportAsync(null, null, "RETAIL");
         Assert.Equal((Tl(25m) + " (KDV hariç)", Tl(7m)), (Value(profit, "Net satış"), Value(profit, "Brüt kâr")));
         Assert.Equal(4, (await reports.SaleReceiptsAsync(null, null, null, null, null)).Table.Rows.Count);
