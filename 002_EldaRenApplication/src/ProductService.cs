@@ -584,7 +584,7 @@ public sealed class ProductService
 
     /// <summary>Terazi (PLU) programlama satırı.</summary>
     public sealed record ScaleProductRow(
-        int ProductId, string Code, string Name, string Barcode,
+        int ProductId, string Code, string Name, string ScaleName, string Barcode,
         decimal Price, string UnitCode, int Plu, DateTime? LastSentAt);
 
     /// <summary>Terazide programlanabilecek aktif ürünler + mevcut PLU'ları.</summary>
@@ -606,7 +606,7 @@ public sealed class ProductService
         {
             var plu = plus.FirstOrDefault(s => s.ProductId == p.Id);
             return new ScaleProductRow(
-                p.Id, p.Code, p.Name,
+                p.Id, p.Code, p.Name, plu?.ScaleName ?? p.ShortName,
                 Barcode: barcodes.FirstOrDefault(b => b.ProductId == p.Id)?.Barcode ?? string.Empty,
                 Price: p.SalePrice,
                 UnitCode: p.UnitCode,

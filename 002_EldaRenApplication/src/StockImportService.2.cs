@@ -82,7 +82,7 @@ public sealed class StockImportService
         IProgress<ImportProgress>? progress = null,
         CancellationToken ct = default)
     {
-        var productsByCode = await db.Products.ToDictionaryAsync(p => p.Code, StringComparer.OrdinalIgnoreCase, ct).ConfigureAwait(false);
+        var productsByCode = await db.Products.Include(p => p.Barcodes).ToDictionaryAsync(p => p.Code, StringComparer.OrdinalIgnoreCase, ct).ConfigureAwait(false);
         var categories = await db.Categories.ToListAsync(ct).ConfigureAwait(false);
         var units = (await db.Units.ToListAsync(ct).ConfigureAwait(false)).ToDictionary(u => u.Code, StringComparer.OrdinalIgnoreCase);
 
@@ -105,8 +105,12 @@ public sealed class StockImportService
                 if (!seenCodes.Add(code))
                     throw new EkoValidationException($"Dosyada tekrar eden kod: {code}");
 
+                // Eşlenmeyen alanlar mevcut üründe korunur; yeni üründe kartın varsayılanı (KDV) kalır.
+                productsByCode.TryGetValue(code, out var existing);
+                var old = existing ?? new Product { TaxRate = new ProductEditModel().TaxRate };
+
                 // Kategori: ada göre bul, yoksa (isteğe bağlı) oluştur
-                int? categoryId = null;
+                int? categoryId = map.ContainsKey("category") ? null : old.CategoryId;
                 string catName = Cell(rows[r], "category", map);
                 if (catName.Length > 0)
                 {
@@ -121,7 +125,7 @@ public sealed class StockImportService
                     categoryId = cat.Id;
                 }
 
-                string unitCode = Cell(rows[r], "unit", map);
+                string unitCode = map.ContainsKey("unit") ? Cell(rows[r], "unit", map) : old.UnitCode;
                 if (unitCode.Length == 0) unitCode = "ADET";
                 unitCode = unitCode.ToUpperInvariant();
                 if (!units.ContainsKey(unitCode))
@@ -131,26 +135,30 @@ public sealed class StockImportService
                 {
                     Code = code,
                     Name = name,
-                    ShortName = Cell(rows[r], "shortName", map),
-                    PrimaryBarcode = Cell(rows[r], "barcode1", map),
-                    SecondaryBarcode = Cell(rows[r], "barcode2", map),
+                    ShortName = map.ContainsKey("shortName") ? Cell(rows[r], "shortName", map) : old.ShortName,
+                    PrimaryBarcode = map.ContainsKey("barcode1") ? Cell(rows[r], "barcode1", map) : old.Barcodes.FirstOrDefault(b => b.IsPrimary)?.Barcode ?? "",
+                    SecondaryBarcode = map.ContainsKey("barcode2") ? Cell(rows[r], "barcode2", map) : old.Barcodes.FirstOrDefault(b => !b.IsPrimary)?.Barcode ?? "",
                     CategoryId = categoryId,
-                    Brand = Cell(rows[r], "brand", map),
+                    Brand = map.ContainsKey("brand") ? Cell(rows[r], "brand", map) : old.Brand,
+                    MainGroup = old.MainGroup, SubGroup = old.SubGroup,
+                    SpecialCode1 = old.SpecialCode1, SpecialCode2 = old.SpecialCode2, SpecialCode3 = old.SpecialCode3,
                     UnitCode = unitCode,
-                    BuyPrice = StockImportFields.ParseDecimal(Cell(rows[r], "buyPrice", map), "Alış Fiyatı"),
-                    SalePrice = StockImportFields.ParseDecimal(Cell(rows[r], "salePrice", map), "Satış Fiyatı"),
-                    TaxRate = StockImportFields.ParseTax(Cell(rows[r], "taxRate", map)),
-                    StockQuantity = StockImportFields.ParseDecimal(Cell(rows[r], "stock", map), "Stok"),
-                    MinStock = StockImportFields.ParseDecimal(Cell(rows[r], "minStock", map), "Min. Stok"),
-                    MaxStock = StockImportFields.ParseDecimal(Cell(rows[r], "maxStock", map), "Maks. Stok"),
-                    IsScaleProduct = StockImportFields.ParseBool(Cell(rows[r], "isScale", map), false),
-                    IsWeighted = StockImportFields.ParseBool(Cell(rows[r], "isWeighted", map), false),
-                    Description = Cell(rows[r], "description", map),
-                    IsActive = StockImportFields.ParseBool(Cell(rows[r], "isActive", map), true),
+                    BuyPrice = map.ContainsKey("buyPrice") ? StockImportFields.ParseDecimal(Cell(rows[r], "buyPrice", map), "Alış Fiyatı") : old.BuyPrice,
+                    SalePrice = map.ContainsKey("salePrice") ? StockImportFields.ParseDecimal(Cell(rows[r], "salePrice", map), "Satış Fiyatı") : old.SalePrice,
+                    TaxRate = map.ContainsKey("taxRate") ? StockImportFields.ParseTax(Cell(rows[r], "taxRate", map)) : old.TaxRate,
+                    StockQuantity = map.ContainsKey("stock") ? StockImportFields.ParseDecimal(Cell(rows[r], "stock", map), "Stok") : old.StockQuantity,
+                    MinStock = map.ContainsKey("minStock") ? StockImportFields.ParseDecimal(Cell(rows[r], "minStock", map), "Min. Stok") : old.MinStock,
+                    MaxStock = map.ContainsKey("maxStock") ? StockImportFields.ParseDecimal(Cell(rows[r], "maxStock", map), "Maks. Stok") : old.MaxStock,
+                    WeightGrams = old.WeightGrams, IsLocalProduction = old.IsLocalProduction,
+                    IsScaleProduct = map.ContainsKey("isScale") ? StockImportFields.ParseBool(Cell(rows[r], "isScale", map), false) : old.IsScaleProduct,
+                    IsWeighted = map.ContainsKey("isWeighted") ? StockImportFields.ParseBool(Cell(rows[r], "isWeighted", map), false) : old.IsWeighted,
+                    Description = map.ContainsKey("description") ? Cell(rows[r], "description", map) : old.Description,
+                    IsActive = map.ContainsKey("isActive") ? StockImportFields.ParseBool(Cell(rows[r], "isActive", map), true) : old.IsActive,
+                    ImagePath = old.ImagePath,
                 };
 
                 Product saved;
-                if (productsByCode.TryGetValue(code, out var existing))
+                if (existing is not null)
                 {
                     model.Id = existing.Id;
                     model.Version = existing.Version;

@@ -132,6 +132,7 @@ public partial class LabelDesignerWindow : Window
         if (!double.TryParse(HeightBox.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var h) || h < 10)
             h = 30;
         var name = $"Tasarım {_designs.Count + 1}";
+        DesignBox.Text = name; // Kaydet adı kutudan okur; seçili tasarımın adı kalmasın.
         // The new design is only on screen; it reaches the list and the disk when it is saved.
         ApplyDesign(new LabelDesign(name, w, h, new List<LabelElement>()));
     }

@@ -58,7 +58,7 @@ public partial class LabelPrintView : UserControl
            ?? LabelDesignStore.Load().FirstOrDefault()
            ?? LabelDesign.Default("50 x 30 mm", 50, 30);
 
-    private void Design_Changed(object sender, SelectionChangedEventArgs e) { }
+    private void Design_Changed(object sender, SelectionChangedEventArgs e) => Preview_Click(sender, e);
 
     private void Design_Click(object sender, RoutedEventArgs e)
     {

@@ -177,15 +177,14 @@ public partial class ScaleView : UserControl
             var lines = products
                 .Where(r => !string.IsNullOrWhiteSpace(r.Barcode))
                 .Select(r => new ScaleFileExporter.ExportLine(
-                    r.Barcode, r.Name, r.Price, r.UnitCode, r.Plu))
+                    r.Barcode, r.ScaleName, r.Price, r.UnitCode, r.Plu))
                 .ToList();
             var settings = ScaleSettingsStore.Load();
             // Export reads the saved settings, not the boxes on screen, so unsaved edits to brand,
             // format or path are ignored until the file section is saved.
             var path = ScaleFileExporter.Export(lines, settings);
-            // Every listed product is marked as sent, including those skipped for having no
-            // barcode, so their last-sent time moves even though they are not in the file.
-            await _products.MarkScaleSentAsync(products.Select(r => r.ProductId));
+            // Only the products written to the file are marked as sent.
+            await _products.MarkScaleSentAsync(products.Where(r => !missingBarcode.Contains(r.Code)).Select(r => r.ProductId));
             await RefreshPluAsync();
             FileStatus.Text = $"{lines.Count} ürün yazıldı: {path}" +
                 (missingBarcode.Count > 0

@@ -160,6 +160,32 @@ public partial class StockCountWindow : Window
         catch (Exception ex) { ShowError(ex, "remove-error", "Satır silinemedi."); }
     }
 
+    private async void Rename_Click(object sender, RoutedEventArgs e)
+    {
+        if (Current is not { } count) return;
+        var text = TouchTextDialog.Ask(this, $"{count.CountNumber} açıklaması", count.Description ?? string.Empty);
+        if (text is null) return;
+        try
+        {
+            await _service.UpdateAsync(count.Id, count.OccurredAt, text);
+            await RefreshCountsAsync(count.Id);
+        }
+        catch (Exception ex) { ShowError(ex, "update-error", "Sayım düzeltilemedi."); }
+    }
+
+    private async void Delete_Click(object sender, RoutedEventArgs e)
+    {
+        if (Current is not { } count) return;
+        if (MessageBox.Show($"{count.CountNumber} silinsin mi?", "QuaveVel Eko", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        try
+        {
+            await _service.DeleteAsync(count.Id);
+            await RefreshCountsAsync(null);
+        }
+        catch (Exception ex) { ShowError(ex, "delete-error", "Sayım silinemedi."); }
+    }
+
     private void Differences_Click(object sender, RoutedEventArgs e) =>
         new CountDifferenceWindow(_db, Current?.Id) { Owner = this }.ShowDialog();
 

@@ -532,10 +532,11 @@ public partial class StockListView : UserControl
         window.ShowDialog();
     }
 
-    private void Count_Click(object sender, RoutedEventArgs e)
+    private async void Count_Click(object sender, RoutedEventArgs e)
     {
         var window = new StockCountWindow(_db, _username) { Owner = System.Windows.Window.GetWindow(this) };
         window.ShowDialog();
+        await RefreshAsync();
     }
 
     private async void Import_Click(object sender, RoutedEventArgs e)

@@ -138,8 +138,8 @@ public sealed record LabelElement(
         // as "NE" combines both changes.
         if (handle.Contains('E')) w = right + dx - x;
         if (handle.Contains('S')) h = bottom + dy - y;
-        if (handle.Contains('W')) { x += dx; w = right - x; }
-        if (handle.Contains('N')) { y += dy; h = bottom - y; }
+        if (handle.Contains('W')) { x = Math.Clamp(x + dx, 0, labelW); w = right - x; }
+        if (handle.Contains('N')) { y = Math.Clamp(y + dy, 0, labelH); h = bottom - y; }
         // Only the position is clamped here, not the far edge, so x + w can still exceed the
         // label. Callers get an unshifted result, unlike Normalized.
         x = Math.Clamp(x, 0, labelW);

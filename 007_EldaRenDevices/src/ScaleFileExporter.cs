@@ -27,7 +27,8 @@ public static class ScaleFileExporter
         definition = definition.Normalize();
         string path = definition.EffectiveFilePath(DefaultPath(definition.FileFormat));
         // A bare file name has an empty directory, which would make CreateDirectory throw, so the
-        // default directory is created instead.
+        // file goes to the default directory instead.
+        if (Path.GetDirectoryName(path) == string.Empty) path = Path.Combine(DefaultDirectory, path);
         Directory.CreateDirectory(Path.GetDirectoryName(path) ?? DefaultDirectory);
 
         if (definition.FileFormat == ScaleFileFormats.Csv)

@@ -69,7 +69,6 @@ public sealed class SerialScaleService : IScaleService, IDisposable
                 var deadline = DateTime.UtcNow.AddMilliseconds(retry);
                 var buffer = new StringBuilder();
                 var chunk = new byte[256];
-                ScaleWeightReading? last = null;
                 while (DateTime.UtcNow < deadline)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -91,7 +90,6 @@ public sealed class SerialScaleService : IScaleService, IDisposable
                     {
                         if (driver.TryParse(line, out var reading))
                         {
-                            last = reading;
                             // Returns on the first stable, positive reading; zero or unstable
                             // values keep the loop reading until the 8 s deadline.
                             if (reading is { IsStable: true, WeightKg: > 0 }) return reading.WeightKg;
@@ -103,9 +101,8 @@ public sealed class SerialScaleService : IScaleService, IDisposable
                         }
                     }
                 }
-                // On timeout returns the last parsed reading even if unstable, or null when
-                // nothing parsed.
-                return last?.WeightKg;
+                // No stable reading before the deadline gives null.
+                return (decimal?)null;
             }
             finally
             {

@@ -83,6 +83,18 @@ public class StockTests : DbTest
         Assert.Equal((0, 2), (again.Inserted, again.Updated));
     }
 
+    [Fact]
+    public async Task ImportKeepsWhatTheFileDoesNotCarry()
+    {
+        await NewProductAsync("BSK01", 10m, stock: 50m, buyPrice: 6m, barcode: "8690000000017");
+        var map = new Dictionary<string, int> { ["code"] = 0, ["name"] = 1, ["salePrice"] = 2 };
+        await new StockImportService(Db, new ProductService(Db)).ImportAsync([["BSK01", "Bisküvi", "12"], ["YENI", "Yeni", "5"]], map, false, "test");
+
+        var p = Db.Products.AsNoTracking().Include(p => p.Barcodes).ToDictionary(p => p.Code);
+        Assert.Equal((12m, 50m, 6m, 20m, "8690000000017"), (p["BSK01"].SalePrice, p["BSK01"].StockQuantity, p["BSK01"].BuyPrice, p["BSK01"].TaxRate, p["BSK01"].Barcodes.Single().Barcode));
+        Assert.Equal(20m, p["YENI"].TaxRate);
+    }
+
     private sealed class Collect<T> : IProgress<T>
     {
         public readonly List<T> Items = new();

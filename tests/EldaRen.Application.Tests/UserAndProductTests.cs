@@ -79,6 +79,15 @@ public class UserAndProductTests : DbTest
     }
 
     [Fact]
+    public async Task ScaleRowsCarryTheScaleName()
+    {
+        var products = new ProductService(Db);
+        var p = await products.SaveAsync(new ProductEditModel { Code = "DK", Name = "Dana Kıyma Yağsız Özel Kasap Ürünü", ShortName = "DANA KIYMA", IsScaleProduct = true });
+        await products.SavePluAsync(p.Id, 1);
+        Assert.Equal("DANA KIYMA", Assert.Single(await products.ListScaleProductsAsync()).ScaleName);
+    }
+
+    [Fact]
     public async Task ProductRulesRejectDuplicatesStaleCardsAndDeletesInUse()
     {
         var products = new ProductService(Db);

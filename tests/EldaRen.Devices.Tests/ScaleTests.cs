@@ -63,4 +63,13 @@ public class ScaleTests
             File.ReadAllLines(path, Encoding.UTF8));
         File.Delete(path);
     }
+
+    [Fact]
+    public void BareFileNameIsWrittenToTheDefaultDirectory()
+    {
+        var path = ScaleFileExporter.Export(Products, new ScaleDeviceSettings { FilePath = "terazi.txt" });
+
+        Assert.Equal(Path.Combine(ScaleFileExporter.DefaultDirectory, "terazi.txt"), path);
+        Assert.Equal(Products.Length, File.ReadAllLines(path).Length);
+    }
 }

@@ -65,6 +65,11 @@ public class StoreAndLayoutTests
     }
 
     [Fact]
+    public void WestResizeKeepsTheRightEdge() =>
+        Assert.Equal(new LabelElement(LabelFieldKinds.Name, 0, 2, 15, 6),
+            LabelElement.Resize(new LabelElement(LabelFieldKinds.Name, 5, 2, 10, 6), "W", -10, 0, 50, 30));
+
+    [Fact]
     public void ReceiptTextListsLinesTotalsAndPaymentsWithin42Columns()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
