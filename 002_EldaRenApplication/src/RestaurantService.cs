@@ -428,7 +428,7 @@ public sealed class RestaurantService
     public async Task<ResOrderItem> AddItemAsync(int orderId, int? productId, string productName,
         decimal quantity, decimal unitPrice, string? note = null, CancellationToken ct = default)
     {
-        ResOrder order = await db.ResOrders.Include(o => o.Items)
+        ResOrder order = await db.ResOrders.Include(o => o.Items).Include(o => o.Payments)
                              .FirstOrDefaultAsync(o => o.Id == orderId, ct).ConfigureAwait(false)
                          ?? throw new EkoValidationException("Adisyon bulunamadı.");
 
@@ -477,6 +477,7 @@ public sealed class RestaurantService
     public async Task UpdateItemQtyAsync(int itemId, decimal quantity, CancellationToken ct = default)
     {
         ResOrderItem item = await db.ResOrderItems.Include(i => i.Order).ThenInclude(o => o.Items)
+                                .Include(i => i.Order).ThenInclude(o => o.Payments)
                                 .FirstOrDefaultAsync(i => i.Id == itemId, ct).ConfigureAwait(false)
                             ?? throw new EkoValidationException("Satır bulunamadı.");
 
@@ -508,6 +509,7 @@ public sealed class RestaurantService
     public async Task RemoveItemAsync(int itemId, CancellationToken ct = default)
     {
         ResOrderItem item = await db.ResOrderItems.Include(i => i.Order).ThenInclude(o => o.Items)
+                                .Include(i => i.Order).ThenInclude(o => o.Payments)
                                 .FirstOrDefaultAsync(i => i.Id == itemId, ct).ConfigureAwait(false)
                             ?? throw new EkoValidationException("Satır bulunamadı.");
 
@@ -830,19 +832,19 @@ public sealed class RestaurantService
 
         // Every line must be tied to a product, because the sale is built from product ids. One
         // unmatched line blocks the whole close.
-        foreach (ResOrderItem i in order.Items)
+        foreach (ResOrderItem i in order.Items.Where(x => x.Quantity > x.SoldQuantity))
         {
             if (i.ProductId == null)
             {
                 throw new EkoValidationException("Satış aktarımı için ürün eşleşmeli: " + i.ProductName);
             }
 
-            lines.Add(new SaleLineInput(i.ProductId.Value, i.Quantity, i.UnitPrice, 0m));
+            lines.Add(new SaleLineInput(i.ProductId.Value, i.Quantity - i.SoldQuantity, i.UnitPrice, 0m));
         }
 
         // Each payment goes in with the tendered amount equal to the paid amount, so no change is
         // handed back.
-        var payments = order.Payments.Select(p => new PaymentInput(p.Method, p.Amount, p.Amount)).ToList();
+        var payments = order.Payments.Where(p => p.SaleId == null).Select(p => new PaymentInput(p.Method, p.Amount, p.Amount)).ToList();
 
         await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx
             = await db.Database.BeginTransactionAsync(ct).ConfigureAwait(false);
@@ -857,8 +859,8 @@ public sealed class RestaurantService
 
             order.Status = "CLOSED";
             order.ClosedAt = DateTime.Now;
-            // Only one sale id fits here. If lines were already sold through PayItemsAsSaleAsync,
-            // this close records a further sale for every line, including those.
+            // Only one sale id fits here; what PayItemsAsSaleAsync already sold keeps its own sale
+            // on its payment and is left out of this one.
             order.SaleId = result.SaleId;
 
             ResTable? table = await db.ResTables.FindAsync(new object[] { order.TableId }, ct).ConfigureAwait(false);
@@ -1207,6 +1209,7 @@ public sealed class RestaurantService
             {
                 ResOrderItem l = byId[itemId];
                 l.PaidQuantity = R2(l.PaidQuantity + qty);
+                l.SoldQuantity = R2(l.SoldQuantity + qty);
 
                 if (fiscalDocNo != null)
                 {
@@ -1225,7 +1228,7 @@ public sealed class RestaurantService
             db.ResPayments.Add(new ResPayment
             {
                 OrderId = orderId, Method = method, Amount = total, OccurredAt = DateTime.Now,
-                Username = username, FiscalDocNo = fiscalDocNo
+                Username = username, FiscalDocNo = fiscalDocNo, SaleId = result.SaleId
             });
 
             Recalc(order);

@@ -73,6 +73,9 @@ public sealed class ResOrderItem
     /// </summary>
     public decimal FiscalQuantity { get; set; }
 
+    /// <summary>Kısmi fişle satışa aktarılmış miktar; kapanış yalnızca kalanını satar.</summary>
+    public decimal SoldQuantity { get; set; }
+
     public ResOrder Order { get; set; } = null!;
 }
 
@@ -92,6 +95,9 @@ public sealed class ResPayment
 
     /// <summary>EKO fişinin "Fiş No"su (ör. "Y013879"). Dolu = bu ödeme bir EKO fişine bağlı.</summary>
     public string? FiscalDocNo { get; set; }
+
+    /// <summary>Kısmi fişle oluşan satış; doluysa bu ödeme kapanışta yeniden satışa girmez.</summary>
+    public int? SaleId { get; set; }
 
     public ResOrder Order { get; set; } = null!;
 }

@@ -420,6 +420,7 @@ public partial class ResOrderWindow : Window
                 if (loud) MessageBox.Show("Gönderilecek yeni ürün yok.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Information);
                 return true;
             }
+            var allPrinted = true;
             foreach (var s in slips)
             {
                 try
@@ -435,16 +436,14 @@ public partial class ResOrderWindow : Window
                             "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
                         new ReceiptPreviewWindow(s.Text) { Owner = this }.ShowDialog();
                     }
-                    // The first slip that fails to print ends the loop, so slips after it in the
-                    // same batch are not printed. RefreshAsync is also skipped, which leaves the
-                    // grid showing the state from before the send.
-                    return false;
+                    // A failing slip does not stop the others; the send is reported as failed.
+                    allPrinted = false;
                 }
             }
             // Reloading after printing lets the grid and totals show the state the send left
             // behind.
             await RefreshAsync();
-            return true;
+            return allPrinted;
         }
         catch (EkoValidationException ex)
         {

@@ -147,7 +147,11 @@ public partial class ResPaymentWindow : Window
         var dist = RestaurantService.DistributePayment(_order, amount);
         var lines = dist.Select(x => new ResFiscalSender.PayLine(
             x.Item1.ProductName, x.Item2, x.Item1.UnitPrice, x.Item1.ProductId, x.Item1.Note)).ToList();
-        if (lines.Count == 0) return null;
+        if (lines.Count == 0)
+        {
+            Error.Text = "Tutar hiçbir kalemi karşılamıyor.\nÖdeme kaydedilmedi.";
+            return null;
+        }
         var result = await ResFiscalProgress.SendAsync(this, _db, _order.OrderNo, _order.WaiterName, lines, method,
             Math.Round(lines.Sum(l => l.Qty * l.Price), 2));
         if (!result.Ok)

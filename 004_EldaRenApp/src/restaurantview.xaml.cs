@@ -55,9 +55,10 @@ public partial class RestaurantView : UserControl
         {
             var areas = await _service.ListAreasAsync();
             // Keeps the current selection if it still exists; otherwise falls back to the first
-            // area. A null selection ("Tümü") never matches an area id, so with any areas present
-            // it is replaced by the first area on every refresh.
-            if (areas.Count > 0 && areas.All(a => a.Id != _selectedAreaId))
+            // area. A null selection is "Tümü" once the area bar is drawn and is kept; before the
+            // first draw it means nothing is chosen yet, so the first area is taken.
+            if (areas.Count > 0 && (_selectedAreaId != null || AreaButtons.Children.Count == 0)
+                && areas.All(a => a.Id != _selectedAreaId))
                 _selectedAreaId = areas[0].Id;
             RenderAreaButtons(areas);
             await RenderTablesAsync();
@@ -114,12 +115,14 @@ public partial class RestaurantView : UserControl
     {
         TablesPanel.Children.Clear();
         List<ResTableRow> tables;
+        int occupied;
         try
         {
             // In occupied-only mode the area filter is dropped (null asks for every area) and only
             // OCCUPIED rows are kept, so the view spans all areas regardless of the selected area
             // button.
             tables = await _service.ListTablesAsync(_occupiedOnly ? null : _selectedAreaId);
+            occupied = (await _service.ListTablesAsync()).Count(t => t.Status == "OCCUPIED");
             if (_occupiedOnly)
                 tables = tables.Where(t => t.Status == "OCCUPIED").ToList();
         }
@@ -129,9 +132,8 @@ public partial class RestaurantView : UserControl
             return;
         }
 
-        // The count is taken after filtering, so outside occupied-only mode it counts occupied
-        // tables in the selected area only, not across all areas.
-        OccupiedButton.Content = $"🔥 Dolu Masalar ({tables.Count(t => t.Status == "OCCUPIED")})";
+        // The count spans all areas, the same tables the button lists.
+        OccupiedButton.Content = $"🔥 Dolu Masalar ({occupied})";
 
         if (tables.Count == 0)
         {

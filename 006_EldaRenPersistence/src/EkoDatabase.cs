@@ -199,6 +199,8 @@ public static class EkoDatabase
         EnsureColumn(ctx, "ResOrderItems", "IsSold", "INTEGER NOT NULL DEFAULT 0");
         EnsureColumn(ctx, "ResOrderItems", "FiscalQuantity", "TEXT NOT NULL DEFAULT '0'");
         EnsureColumn(ctx, "ResPayments", "FiscalDocNo", "TEXT NULL");
+        EnsureColumn(ctx, "ResOrderItems", "SoldQuantity", "TEXT NOT NULL DEFAULT '0'");
+        EnsureColumn(ctx, "ResPayments", "SaleId", "INTEGER NULL");
         EnsureColumn(ctx, "SaleItems", "UnitCost", "TEXT NOT NULL DEFAULT '0'");
         EnsureColumn(ctx, "InvoiceItems", "UnitCost", "TEXT NOT NULL DEFAULT '0'");
         EnsureColumn(ctx, "StockMovements", "UnitCost", "TEXT NOT NULL DEFAULT '0'");

@@ -70,6 +70,39 @@ public class RestaurantTests : DbTest
     }
 
     [Fact]
+    public async Task CloseAfterASplitSaleSellsOnlyWhatWasNotSold()
+    {
+        var tables = await TablesAsync();
+        var adana = await NewProductAsync("A", 250m, stock: 10m);
+        var kola = await NewProductAsync("K", 22.5m, stock: 10m);
+        var order = await Res.OpenOrderAsync(tables[0].Id, "garson");
+        await Res.AddItemAsync(order.Id, adana.Id, "Adana", 1m, 250m);
+        var ik = await Res.AddItemAsync(order.Id, kola.Id, "Kola", 2m, 22.5m);
+        await Res.PayItemsAsSaleAsync(order.Id, [(ik.Id, 2m)], "CASH", "garson");
+        await Res.AddPaymentAsync(order.Id, "CARD", 100m, "garson");
+        await Res.AddPaymentAsync(order.Id, "CASH", 150m, "garson");
+
+        var sale = (await Sales.GetWithDetailsAsync((await Res.CloseOrderAsync(order.Id, "garson")).SaleId))!;
+        Assert.Equal([("CARD", 100m), ("CASH", 150m)], sale.Payments.Select(x => (x.Method, x.Amount)));
+        Assert.Equal([45m, 250m], Db.Sales.OrderBy(s => s.Id).Select(s => s.GrandTotal));
+        Assert.Equal([9m, 8m], Db.Products.AsNoTracking().OrderBy(x => x.Id).Select(x => x.StockQuantity));
+    }
+
+    [Fact]
+    public async Task ALineAddedAfterAPaymentKeepsThePaidTotal()
+    {
+        var tables = await TablesAsync();
+        var order = await Res.OpenOrderAsync(tables[0].Id, "garson");
+        await Res.AddItemAsync(order.Id, null, "Adana", 1m, 250m);
+        await Res.AddPaymentAsync(order.Id, "CASH", 40m, "garson");
+
+        using var fresh = EldaRen.Persistence.EkoDatabase.Open();
+        await new RestaurantService(fresh).AddItemAsync(order.Id, null, "Kola", 1m, 45m);
+        var saved = fresh.ResOrders.AsNoTracking().Single();
+        Assert.Equal((295m, 40m), (saved.GrandTotal, saved.PaidTotal));
+    }
+
+    [Fact]
     public async Task ClearTableCancelsOnlyAnUnpaidOpenOrder()
     {
         var tables = await TablesAsync();
