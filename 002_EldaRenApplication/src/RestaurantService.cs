@@ -1216,10 +1216,10 @@ public sealed class RestaurantService
                     l.FiscalQuantity = R2(l.FiscalQuantity + qty);
                 }
 
-                // A line counts as sold once it is paid to within 0.001 of its quantity. Sold
+                // A line counts as sold once it is sold to within 0.001 of its quantity. Sold
                 // lines are then skipped by the distribution helpers and rejected on later pay
                 // calls.
-                if (l.PaidQuantity >= l.Quantity - 0.001m)
+                if (l.SoldQuantity >= l.Quantity - 0.001m)
                 {
                     l.IsSold = true;
                 }

@@ -89,6 +89,22 @@ public class RestaurantTests : DbTest
     }
 
     [Fact]
+    public async Task ANormalPaymentBeforeASplitSaleGoesIntoTheClosingSale()
+    {
+        var tables = await TablesAsync();
+        var adana = await NewProductAsync("A", 250m, stock: 10m);
+        var order = await Res.OpenOrderAsync(tables[0].Id, "garson");
+        var item = await Res.AddItemAsync(order.Id, adana.Id, "Adana", 1m, 250m);
+        await Res.AddPaymentAsync(order.Id, "CARD", 100m, "garson");
+        await Res.PayItemsAsSaleAsync(order.Id, [(item.Id, 0.6m)], "CASH", "garson");
+
+        var sale = (await Sales.GetWithDetailsAsync((await Res.CloseOrderAsync(order.Id, "garson")).SaleId))!;
+        Assert.Equal([("CARD", 100m)], sale.Payments.Select(x => (x.Method, x.Amount)));
+        Assert.Equal(250m, Db.Sales.Sum(s => s.GrandTotal));
+        Assert.Equal("CLOSED", Db.ResOrders.AsNoTracking().Single().Status);
+    }
+
+    [Fact]
     public async Task ALineAddedAfterAPaymentKeepsThePaidTotal()
     {
         var tables = await TablesAsync();
