@@ -15,9 +15,9 @@ public sealed class DayEndService
     {
         var d = day.Date;
         var takenAt = DateTime.Now;
-        // The window runs from midnight of the given day up to now, so a past day is counted
-        // through to the present moment, not just to its own end.
-        var end = takenAt; // sadece şu ana kadar olanlar
+        // The window runs from midnight of the given day up to now or the day's own end,
+        // whichever comes first.
+        var end = takenAt < d.AddDays(1) ? takenAt : d.AddDays(1); // sadece şu ana kadar olanlar
 
         var sales = await _db.Sales.AsNoTracking()
             .Where(s => s.OccurredAt >= d && s.OccurredAt < end).ToListAsync(ct).ConfigureAwait(false);
@@ -63,9 +63,8 @@ public sealed class DayEndService
             entity.CashTotal = NetPaymentTotal(payments, p => p.Method == "CASH");
             entity.CardTotal = NetPaymentTotal(payments, p => p.Method == "CARD");
             entity.OtherTotal = NetPaymentTotal(payments, p => p.Method != "CASH" && p.Method != "CARD" && p.Method != "VERESIYE");
-            // Credit is a plain sum, so refunds are not netted against it, unlike the other
-            // methods.
-            entity.CreditTotal = R2(payments.Where(p => p.Method == "VERESIYE").Sum(p => p.Amount));
+            // Credit nets refunds against it, like the other methods.
+            entity.CreditTotal = NetPaymentTotal(payments, p => p.Method == "VERESIYE");
             entity.ChangeTotal = R2(payments.Sum(p => p.ChangeAmount));
             entity.CancelledTotal = R2(cancelled.Sum(s => s.GrandTotal));
 
