@@ -23,14 +23,15 @@ public sealed class StockImportService
     {
         using var wb = new XLWorkbook(file);
         var sheet = wb.Worksheets.First();
-        return sheet.Row(1).CellsUsed().Select(c => c.GetValue<string>()).ToList();
+        int width = sheet.Row(1).LastCellUsed()?.Address.ColumnNumber ?? 0;
+        return Enumerable.Range(1, width).Select(i => sheet.Row(1).Cell(i).GetValue<string>()).ToList();
     }
 
     public static List<string[]> ReadRows(string file, int maxRows = 200_000)
     {
         using var wb = new XLWorkbook(file);
         var sheet = wb.Worksheets.First();
-        int width = sheet.Row(1).CellsUsed().Count();
+        int width = sheet.Row(1).LastCellUsed()?.Address.ColumnNumber ?? 0;
         var rows = new List<string[]>();
         foreach (var row in sheet.RowsUsed().Skip(1).Take(maxRows))
         {

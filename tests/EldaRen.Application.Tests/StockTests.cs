@@ -81,6 +81,12 @@ public class StockTests : DbTest
 
         var again = await import.ImportAsync(rows, map, createCategories: false, "test");
         Assert.Equal((0, 2), (again.Inserted, again.Updated));
+
+        // A blank header cell keeps its column, so the columns after it stay where they are.
+        using (var wb = new XLWorkbook(file)) { wb.Worksheet(1).Cell(1, 3).Clear(); wb.Save(); }
+        var gap = StockImportService.ReadHeaders(file);
+        Assert.Equal((18, "", 9), (gap.Count, gap[2], StockImportFields.AutoMap(gap)["salePrice"]));
+        Assert.Equal(18, StockImportService.ReadRows(file)[0].Length);
     }
 
     [Fact]
