@@ -69,6 +69,8 @@ public static class MoneyCalculationService
             throw new InvalidOperationException("Sepet iskontosu ara toplamı aşamaz.");
 
         var grandTotal = Round(grossSubtotal - cartDiscount);
+        if (cartDiscount > 0m && grossSubtotal > 0m)
+            taxTotal = Round(taxTotal * grandTotal / grossSubtotal);
         var change = paid > grandTotal ? Round(paid - grandTotal) : 0m;
         var remaining = grandTotal > paid ? Round(grandTotal - paid) : 0m;
 
@@ -76,7 +78,7 @@ public static class MoneyCalculationService
             GrossSubtotal: grossSubtotal,
             CartDiscount: Round(cartDiscount),
             TaxTotal: taxTotal,
-            NetTotal: Round(grossSubtotal - taxTotal),
+            NetTotal: Round(grandTotal - taxTotal),
             GrandTotal: grandTotal,
             PaidTotal: Round(paid),
             ChangeTotal: change,

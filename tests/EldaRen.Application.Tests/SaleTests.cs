@@ -16,7 +16,7 @@ public class SaleTests : DbTest
         Assert.Equal(("F000001", 28m, 2m), (r.ReceiptNumber, r.GrandTotal, r.ChangeTotal));
 
         var sale = (await Sales.GetWithDetailsAsync(r.SaleId))!;
-        Assert.Equal((29m, 1m, 4.83m, 28m, 2m), (sale.GrossSubtotal, sale.DiscountTotal, sale.TaxTotal, sale.PaidTotal, sale.ChangeTotal));
+        Assert.Equal((29m, 1m, 4.66m, 28m, 2m), (sale.GrossSubtotal, sale.DiscountTotal, sale.TaxTotal, sale.PaidTotal, sale.ChangeTotal));
         var item = Assert.Single(sale.Items);
         Assert.Equal((2m, 29m, 4.83m, 9m), (item.Quantity, item.LineTotal, item.TaxAmount, item.UnitCost));
         Assert.Equal(2m, sale.Payments.Single(x => x.Method == "CASH").ChangeAmount);

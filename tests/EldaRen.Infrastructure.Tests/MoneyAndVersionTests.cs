@@ -18,7 +18,7 @@ public class MoneyAndVersionTests
             cartDiscount: 5m, paid: 200m);
 
         Assert.Equal(130m, totals.GrossSubtotal);
-        Assert.Equal(20.91m, totals.TaxTotal);
+        Assert.Equal(20.11m, totals.TaxTotal);
         Assert.Equal(125m, totals.GrandTotal);
         Assert.Equal(75m, totals.ChangeTotal);
         Assert.True(MoneyCalculationService.IsFullyPaid(totals));
