@@ -11,6 +11,8 @@ public partial class CustomerLimitListWindow : Window
     private readonly EkoDbContext _db;
     private readonly string _username;
     private readonly CustomerLimitService _service;
+    private readonly SemaphoreSlim _linesGate = new(1, 1);
+    private int _linesVersion;
 
     public CustomerLimitListWindow(EkoDbContext db, string username)
     {
@@ -51,10 +53,18 @@ public partial class CustomerLimitListWindow : Window
     {
         // A cleared or non-voucher selection empties the lines grid instead of leaving stale
         // lines.
+        var version = ++_linesVersion;
         if (VoucherGrid.SelectedItem is not CustomerLimitService.VoucherRow row) { LineGrid.ItemsSource = null; return; }
         // Load failures are only logged, so the lines grid keeps what it showed before.
-        try { LineGrid.ItemsSource = await _service.LinesAsync(row.Id); }
+        await _linesGate.WaitAsync();
+        try
+        {
+            if (version != _linesVersion) return;
+            var lines = await _service.LinesAsync(row.Id);
+            if (version == _linesVersion) LineGrid.ItemsSource = lines;
+        }
         catch (Exception ex) { FileLogger.Write("Limit", "lines-error", ex.ToString()); }
+        finally { _linesGate.Release(); }
     }
 
     private async void New_Click(object sender, RoutedEventArgs e)
