@@ -92,12 +92,20 @@ public partial class CustomerListView : UserControl
     private async Task OpenSelectedAsync()
     {
         if (Grid.SelectedItem is not CustomerRow row) return;
-        var customer = await _service.GetAsync(row.Id);
-        // The row may have been deleted since the list loaded, so the list is reloaded instead of
-        // opening an empty card.
-        if (customer is null) { MessageBox.Show("Kayıt bulunamadı. Liste yenileniyor.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Information); await RefreshAsync(); return; }
-        var window = new CustomerCardWindow(_service, customer) { Owner = Window.GetWindow(this) };
-        if (window.ShowDialog() == true) await RefreshAsync();
+        try
+        {
+            var customer = await _service.GetAsync(row.Id);
+            // The row may have been deleted since the list loaded, so the list is reloaded instead of
+            // opening an empty card.
+            if (customer is null) { MessageBox.Show("Kayıt bulunamadı. Liste yenileniyor.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Information); await RefreshAsync(); return; }
+            var window = new CustomerCardWindow(_service, customer) { Owner = Window.GetWindow(this) };
+            if (window.ShowDialog() == true) await RefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Write("Customer", "open-error", ex.ToString());
+            MessageBox.Show("Cari kartı açılamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void Moves_Click(object sender, RoutedEventArgs e)
