@@ -69,7 +69,7 @@ namespace EldaRen.App
             // instead of silently switching to Nakit.
             if (MethodBox.SelectedItem == null)
             {
-                MethodBox.Items.Add(method);
+                MethodBox.ItemsSource = new List<string>((string[])MethodBox.ItemsSource) { method };
                 MethodBox.SelectedItem = method;
             }
             // Only the date is shown; on save the current time of day is appended, so editing
