@@ -209,7 +209,7 @@ public sealed class VisualHost : FrameworkElement
 {
     private readonly Visual _visual;
     private readonly double _w, _h;
-    public VisualHost(Visual visual, double w, double h) { _visual = visual; _w = w; _h = h; }
+    public VisualHost(Visual visual, double w, double h) { _visual = visual; _w = w; _h = h; AddVisualChild(visual); }
     protected override int VisualChildrenCount => 1;
     protected override Visual GetVisualChild(int index) => _visual;
     /// <summary>
