@@ -113,6 +113,11 @@ public partial class QuickGroupsWindow
         // Id 0 asks the service to create a new group from the typed name.
         try { await _service.SaveGroupAsync(0, GroupNameBox.Text); GroupNameBox.Clear(); await RefreshGroupsAsync(); }
         catch (EkoValidationException ex) { MessageBox.Show(ex.Message, "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Information); }
+        catch (Exception ex)
+        {
+            FileLogger.Write("QuickSale", "group-save-error", ex.ToString());
+            MessageBox.Show("İşlem tamamlanamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void GroupRename_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -132,8 +137,16 @@ public partial class QuickGroupsWindow
     {
         if ((GroupList.SelectedItem as dynamic)?.Id is not int id) return;
         if (MessageBox.Show("Grup ve düğmeleri silinsin mi?", "QuaveVel Eko", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        await _service.DeleteGroupAsync(id);
-        await RefreshGroupsAsync();
+        try
+        {
+            await _service.DeleteGroupAsync(id);
+            await RefreshGroupsAsync();
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Write("QuickSale", "group-delete-error", ex.ToString());
+            MessageBox.Show("İşlem tamamlanamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void ItemAdd_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -153,22 +166,46 @@ public partial class QuickGroupsWindow
     private async void ItemRemove_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if ((ItemList.SelectedItem as dynamic)?.ItemId is not int id) return;
-        await _service.RemoveItemAsync(id);
-        await RefreshItemsAsync();
+        try
+        {
+            await _service.RemoveItemAsync(id);
+            await RefreshItemsAsync();
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Write("QuickSale", "item-remove-error", ex.ToString());
+            MessageBox.Show("İşlem tamamlanamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void ItemUp_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if ((ItemList.SelectedItem as dynamic)?.ItemId is not int id) return;
         // true moves the item up, false moves it down.
-        await _service.MoveItemAsync(id, true);
-        await RefreshItemsAsync();
+        try
+        {
+            await _service.MoveItemAsync(id, true);
+            await RefreshItemsAsync();
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Write("QuickSale", "item-move-error", ex.ToString());
+            MessageBox.Show("İşlem tamamlanamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void ItemDown_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if ((ItemList.SelectedItem as dynamic)?.ItemId is not int id) return;
-        await _service.MoveItemAsync(id, false);
-        await RefreshItemsAsync();
+        try
+        {
+            await _service.MoveItemAsync(id, false);
+            await RefreshItemsAsync();
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Write("QuickSale", "item-move-error", ex.ToString());
+            MessageBox.Show("İşlem tamamlanamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 }
