@@ -35,6 +35,7 @@ public partial class ReportsView : UserControl
     private readonly ReportService _service;
     private ReportResult? _current;
     private List<StockCountBatch> _batches = new();
+    private bool _loadingBatches;
 
     public ReportsView(EkoDbContext db)
     {
@@ -82,8 +83,9 @@ public partial class ReportsView : UserControl
 
     private async void Batch_Changed(object sender, SelectionChangedEventArgs e)
     {
-        // Batch_Changed also fires while Report_Changed sets ItemsSource and SelectedIndex, so
-        // this can trigger an extra refresh for the same report.
+        // Batch_Changed also fires while Report_Changed sets ItemsSource and SelectedIndex; those
+        // changes are skipped because Report_Changed refreshes on its own afterwards.
+        if (_loadingBatches) return;
         if (Key() == "sayimBirlestirme") await RefreshAsync();
     }
 
@@ -110,10 +112,24 @@ public partial class ReportsView : UserControl
         // SelectedBatchId sees the current batches.
         if (key == "sayimBirlestirme")
         {
-            _batches = await _service.FinalizeBatchesAsync();
-            BatchBox.ItemsSource = _batches;
-            BatchBox.DisplayMemberPath = "BatchNumber";
-            BatchBox.SelectedIndex = _batches.Count > 0 ? 0 : -1;
+            try
+            {
+                _batches = await _service.FinalizeBatchesAsync();
+                _loadingBatches = true;
+                BatchBox.ItemsSource = _batches;
+                BatchBox.DisplayMemberPath = "BatchNumber";
+                BatchBox.SelectedIndex = _batches.Count > 0 ? 0 : -1;
+            }
+            catch (Exception ex)
+            {
+                FileLogger.Write("Report", "batches-error", ex.ToString());
+                MessageBox.Show("Rapor alınamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            finally
+            {
+                _loadingBatches = false;
+            }
         }
         await RefreshAsync();
     }
