@@ -62,10 +62,8 @@ public static class ResFiscalSender
                 return new SendResult(true, null, null);
             }
 
-            // Only active products go into the tax map. An inactive, unknown or null ProductId
-            // line falls back to the 20% rate.
+            // An unknown or null ProductId line falls back to the 20% rate.
             var taxes = await db.Products.AsNoTracking()
-                .Where(p => p.IsActive)
                 .ToDictionaryAsync(p => p.Id, p => p.TaxRate);
             // Each line total is rounded on its own, but the receipt total rounds the unrounded
             // sum. They can differ: two lines of 0.335 give 0.34 + 0.34 = 0.68 for the lines, but
