@@ -493,8 +493,10 @@ public partial class ResOrderWindow : Window
                 Close();
                 return;
             }
-            if (await _service.UnsentCountAsync(_orderId) > 0)
-                await SendKitchenAsync(loud: false); // Kaydet = masayı kapat (mutfağa otomatik gönderir)
+            if (await _service.UnsentCountAsync(_orderId) > 0
+                && !await SendKitchenAsync(loud: false) // Kaydet = masayı kapat (mutfağa otomatik gönderir)
+                && MessageBox.Show("Mutfağa gönderilemedi. Yine de masaya dönülsün mü?", "QuaveVel Eko", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                return;
         }
         catch (Exception ex)
         {
