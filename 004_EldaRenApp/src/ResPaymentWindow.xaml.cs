@@ -104,6 +104,7 @@ public partial class ResPaymentWindow : Window
                 if (doc == null) return;
                 await _service.AddPaymentAsync(_orderId, method, cash, _order.WaiterName ?? string.Empty, doc.DocumentNo);
             }
+            _autoClosed = true;
             await RefreshAsync();
             // A remainder of one cent or less counts as fully paid, so rounding leftovers still
             // close the bill.
