@@ -23,6 +23,7 @@ public partial class StockListView : UserControl
     private readonly string _username;
     private const int PageSize = 100;
     private bool _loading;
+    private int _refreshing;
     private const string ColumnLayoutKey = "grid.stock.columns";
     private readonly ObservableCollection<ProductRow> _rows = new();
     private int _page = 1;
@@ -108,6 +109,7 @@ public partial class StockListView : UserControl
         // never appended twice.
         _page = 1;
         _hasMore = true;
+        _refreshing++;
         try
         {
             var (filters, fCode, fBarcode, fName, fBrand, fCat) = ReadListFilter();
@@ -126,13 +128,17 @@ public partial class StockListView : UserControl
             FileLogger.Write("Stock", "list-error", ex.ToString());
             MessageBox.Show("Stok listesi alınamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
+        finally
+        {
+            _refreshing--;
+        }
     }
 
     private async Task LoadMoreAsync()
     {
-        // LoadMoreAsync can also be reached while a refresh is running; this guard and the finally
-        // below keep only one extra page in flight.
-        if (_loading || !_hasMore) return;
+        // LoadMoreAsync can also be reached while a refresh is running; this guard skips it then,
+        // and with the finally below keeps only one extra page in flight.
+        if (_loading || _refreshing > 0 || !_hasMore) return;
         _loading = true;
         try
         {
