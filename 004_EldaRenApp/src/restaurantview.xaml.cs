@@ -265,8 +265,8 @@ public partial class RestaurantView : UserControl
     }
 
     /// <summary>
-    /// Reserve and unreserve catch only validation errors; any other exception escapes this async
-    /// void handler.
+    /// Reserve and unreserve show validation errors to the user; any other exception is logged
+    /// and reported with a warning.
     /// </summary>
     private async void Reserve_Click(object sender, RoutedEventArgs e)
     {
@@ -276,6 +276,12 @@ public partial class RestaurantView : UserControl
         {
             System.Windows.MessageBox.Show(ex.Message, "QuaveVel Eko",
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Write("Restaurant", "reserve-error", ex.ToString());
+            System.Windows.MessageBox.Show("Masa durumu değiştirilemedi.", "QuaveVel Eko",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
         }
     }
 
@@ -287,6 +293,12 @@ public partial class RestaurantView : UserControl
         {
             System.Windows.MessageBox.Show(ex.Message, "QuaveVel Eko",
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            FileLogger.Write("Restaurant", "reserve-error", ex.ToString());
+            System.Windows.MessageBox.Show("Masa durumu değiştirilemedi.", "QuaveVel Eko",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
         }
     }
 
