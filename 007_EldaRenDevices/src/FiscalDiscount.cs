@@ -48,7 +48,7 @@ public static class FiscalDiscount
             {
                 // Math.Round defaults to banker's rounding, so a share ending in exactly half a
                 // cent rounds to the even cent.
-                share = gross > 0m ? Math.Round(target * l.LineTotal / gross, 2) : 0m;
+                share = gross > 0m ? Math.Min(Math.Round(target * l.LineTotal / gross, 2), target - distributed) : 0m;
                 distributed += share;
             }
             else

@@ -14,6 +14,10 @@ public class FiscalRuleTests
         Assert.Equal([0.67m, 0.33m], spread.Select(l => l.LineDiscount));
 
         Assert.Equal([2m, 1m], FiscalDiscount.Distribute([Line(2m), Line(1m)], 3.5m).Select(l => l.LineTotal));
+
+        // 0,07 over ten lines of 1,00: shares stop at the target, so no line gets a negative one.
+        var small = FiscalDiscount.Distribute(Enumerable.Repeat(Line(1m), 10), 9.93m);
+        Assert.Equal([.. Enumerable.Repeat(0.01m, 7), 0m, 0m, 0m], small.Select(l => l.LineDiscount));
     }
 
     [Theory]
