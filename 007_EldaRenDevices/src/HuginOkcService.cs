@@ -212,7 +212,7 @@ public sealed class HuginOkcService : IOkcService
         try
         {
             using var client = CreateClient(settings);
-            var documentId = await TryGetActiveDocumentIdAsync(client, settings, ct).ConfigureAwait(false);
+            var documentId = await GetActiveDocumentIdAsync(client, settings, ct).ConfigureAwait(false);
             var none = string.IsNullOrWhiteSpace(documentId);
             return new OkcResult(true,
                 none ? "Cihazda açık belge yok; temiz yeniden gönderim yapılabilir." : "Cihazda açık belge var: " + documentId,
@@ -312,17 +312,24 @@ public sealed class HuginOkcService : IOkcService
     {
         try
         {
-            using var req = BuildStatusRequest(settings);
-            using var resp = await client.SendAsync(req, ct).ConfigureAwait(false);
-            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
-            if (doc.RootElement.TryGetProperty("data", out var data)
-                && data.TryGetProperty("activeDocument", out var active)
-                && active.TryGetProperty("documentId", out var id))
-            {
-                return id.ValueKind == JsonValueKind.Number ? id.GetRawText() : id.GetString() ?? string.Empty;
-            }
+            return await GetActiveDocumentIdAsync(client, settings, ct).ConfigureAwait(false);
         }
         catch { }
+        return string.Empty;
+    }
+
+    private static async Task<string> GetActiveDocumentIdAsync(HttpClient client, OkcSettings settings, CancellationToken ct)
+    {
+        using var req = BuildStatusRequest(settings);
+        using var resp = await client.SendAsync(req, ct).ConfigureAwait(false);
+        resp.EnsureSuccessStatusCode();
+        using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
+        if (doc.RootElement.TryGetProperty("data", out var data)
+            && data.TryGetProperty("activeDocument", out var active)
+            && active.TryGetProperty("documentId", out var id))
+        {
+            return id.ValueKind == JsonValueKind.Number ? id.GetRawText() : id.GetString() ?? string.Empty;
+        }
         return string.Empty;
     }
 

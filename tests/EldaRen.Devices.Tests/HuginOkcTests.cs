@@ -76,4 +76,8 @@ public sealed class HuginOkcTests(HuginStandIn device) : IClassFixture<HuginStan
         Assert.StartsWith("Fiş tamamlanamadı (HTTP 422: Ödeme toplamı", result.Message);
         Assert.Null((await _okc.HuginQueryActiveDocumentAsync(Settings)).DocumentNo);
     }
+
+    [Fact]
+    public async Task ARegisterThatDoesNotAnswerIsNotReportedAsHavingNoOpenDocument() =>
+        Assert.False((await _okc.HuginQueryActiveDocumentAsync(Settings with { ServiceUrl = "http://127.0.0.1:1" })).Ok);
 }
