@@ -24,7 +24,7 @@ internal sealed class InposConnection
         => ExecuteCore(settings, action, InposResult.Fail, r => !r.Success && IsConnectionMessage(r.Message), timeoutOverride);
 
     internal InposSaleResult ExecuteSale(InposDeviceSettings settings, Func<InposContext, uint, InposSaleResult> action)
-        => ExecuteCore(settings, action, InposSaleResult.Fail, r => !r.Success && IsConnectionMessage(r.Message));
+        => ExecuteCore(settings, action, InposSaleResult.Fail, r => { if (!r.Success && IsConnectionMessage(r.Message)) _poisoned = true; return false; });
 
     /// <summary>
     /// Runs the action once, and if the result looks like a connection error, closes,
