@@ -64,9 +64,11 @@ public sealed class InposFiscalService
     internal static object? MapPayment(Type paymentType, string method)
     {
         var k = Fold(method);
-        // The checks run in order, and the first match wins. Any method containing "kart", "pos"
-        // or "card" is a card payment, even if it also contains "nakit". An unmatched method falls
-        // back to cash.
+        // The checks run in order, and the first match wins. Meal card names are checked first.
+        // Any other method containing "kart", "pos" or "card" is a card payment, even if it also
+        // contains "nakit". An unmatched method falls back to cash.
+        if (k.Contains("yemek") || k.Contains("multinet") || k.Contains("sodexo") || k.Contains("ticket"))
+            return Named(paymentType, "MealCardPayment");
         if (k.Contains("kart") || k.Contains("pos") || k.Contains("card") || k.Contains("creditcard") || k.Contains("bankcard"))
             return Named(paymentType, "CreditCardPayment");
         if (k.Contains("nakit") || k.Contains("cash") || k.StartsWith("nak"))
@@ -75,8 +77,6 @@ public sealed class InposFiscalService
             return Named(paymentType, "NoPayment");
         if (k.Contains("havale") || k.Contains("eft"))
             return Named(paymentType, "MoneyTransfer");
-        if (k.Contains("yemek") || k.Contains("multinet") || k.Contains("sodexo") || k.Contains("ticket"))
-            return Named(paymentType, "MealCardPayment");
         return Named(paymentType, "CashPayment");
     }
 
@@ -398,7 +398,9 @@ public sealed class InposFiscalService
                 if (s.BlockKeysOnConnect)
                 {
                     // The keys stay blocked until the finally block runs.
-                    var blk = InposNative.Call(ctx, "BlockEcrKeys");
+                    object blk;
+                    try { blk = InposNative.Call(ctx, "BlockEcrKeys"); }
+                    catch (MissingMethodException) { blk = InposNative.Call(ctx, "BlockEcrKeys", timeout); }
                     if (!InposNative.IsNoError(ctx, blk))
                         return InposSaleResult.Fail($"INPOS tuş kilidi hatası: {InposNative.EnumName(blk)}");
                 }
@@ -898,13 +900,12 @@ public sealed class InposFiscalService
                      InposNative.IsEnumValue(ctx.SaleStateType, sale, "InposSaleWaitingForInput"))
             {
                 // After a card transaction has been seen in progress, a return to input state is
-                // approval only if nothing is left to pay. For example, toPay 0.00 keeps polling
-                // until the device reaches main menu or finalized. toPay 12.50 is treated as a
-                // declined or cancelled card.
+                // approval only if nothing is left to pay. For example, toPay 0.00 ends the wait
+                // so the receipt can be closed. toPay 12.50 is treated as a declined or cancelled
+                // card.
                 if (TryTotals(ctx, waitRead, out _, out _, out var toPay) && toPay <= 0)
                 {
-                    Thread.Sleep(500);
-                    continue;
+                    return InposSaleResult.Ok(0, 0);
                 }
                 return InposSaleResult.Fail("Kredi kartı işlemi tamamlanamadı. Red/iptal/yetersiz bakiye olabilir.");
             }
