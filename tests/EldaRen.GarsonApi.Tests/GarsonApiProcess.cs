@@ -3,4 +3,4 @@ using EldaRen.TestSupport;
 namespace EldaRen.GarsonApi.Tests;
 
 /// <summary>Garson API, README'deki komutla ayrı süreçte.</summary>
-public sealed class GarsonApiProcess() : ChildProgram("001_EldaRenGarsonApi", "/health");
+public sealed class GarsonApiProcess() : ChildProgram("EldaRen.GarsonApi", "/health");
