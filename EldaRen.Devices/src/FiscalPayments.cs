@@ -23,11 +23,10 @@ public static class FiscalPayments
 
         // Rounded to two decimals; a difference up to 0.005 counts as exact, so 100.004 paid
         // against 100.00 passes unchanged.
-        var diff = Math.Round(list.Sum(p => p.Amount) - netTotal, 2);
-        if (diff <= 0.005m) return new(true, string.Empty, list);
+        var over = Math.Round(list.Sum(p => p.Amount) - netTotal, 2);
+        if (over <= 0.005m) return new(true, string.Empty, list);
 
         // Tolerans: NAKİT tutarından düş (sonuna doğru) — kart tutarı her zaman gerçek hesap.
-        var over = diff;
         // Walks from the end so the last cash entries absorb overpayment first; card and other
         // methods are never reduced.
         for (var i = list.Count - 1; i >= 0 && over > 0.005m; i--)

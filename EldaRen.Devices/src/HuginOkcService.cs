@@ -87,7 +87,7 @@ public sealed class HuginOkcService : IOkcService
 
     public async Task<OkcResult> PrintReceiptAsync(OkcSettings settings, OkcReceipt receipt, CancellationToken ct = default, Action<string>? progress = null)
     {
-        void mi(string s) { try { progress?.Invoke(s); } catch { } }
+        void Report(string s) { try { progress?.Invoke(s); } catch { } }
         try
         {
             using var client = CreateClient(settings);
@@ -100,7 +100,7 @@ public sealed class HuginOkcService : IOkcService
                 return new OkcResult(false, message);
             }
 
-            mi("Belge açılıyor...");
+            Report("Belge açılıyor...");
             using var startReq = BuildRequest(settings, HttpMethod.Post, "documents");
             startReq.Content = new StringContent(BuildStartJson(settings), Encoding.UTF8, "application/json");
             using var startResp = await client.SendAsync(startReq, ct).ConfigureAwait(false);
@@ -126,7 +126,7 @@ public sealed class HuginOkcService : IOkcService
                 .Select(p => Money(p.Amount)).ToList();
             foreach (var cardAmount in cardAmounts)
             {
-                mi("Kart ödemesi yazılıyor...");
+                Report("Kart ödemesi yazılıyor...");
                 using var payReq = BuildRequest(settings, HttpMethod.Post,
                     "documents/" + Uri.EscapeDataString(documentId) + "/payments/EFT_POS");
                 payReq.Content = new StringContent(JsonSerializer.Serialize(new { cardAmount }), Encoding.UTF8, "application/json");
@@ -142,7 +142,7 @@ public sealed class HuginOkcService : IOkcService
                 Payments = norm.Payments.Select(p => new OkcReceiptPayment(p.Method, p.Amount)).ToList()
             };
             finishReq.Content = new StringContent(BuildFinishJson(finishReceipt), Encoding.UTF8, "application/json");
-            mi("Fiş kapatılıyor...");
+            Report("Fiş kapatılıyor...");
             using var finishResp = await client.SendAsync(finishReq, ct).ConfigureAwait(false);
             var finishBody = await finishResp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             if (!finishResp.IsSuccessStatusCode)

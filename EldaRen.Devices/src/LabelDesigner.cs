@@ -89,11 +89,11 @@ public sealed record LabelElement(
         int q = (int)SnapRotation(el.Rotation);
         if (q == 90 || q == 270)
         {
-            double gw = el.X + el.Width / 2, gh = el.Y + el.Height / 2;   // geometrik merkez
+            double cx = el.X + el.Width / 2, cy = el.Y + el.Height / 2;   // geometrik merkez
             // Rotation keeps the centre fixed, so the visual box swaps width and height around
             // that centre. A 20x6 element at (0,0) turned 90° has its centre at (10,3) and a
             // visual box of (7,-7,6,20).
-            return (gw - el.Height / 2, gh - el.Width / 2, el.Height, el.Width);
+            return (cx - el.Height / 2, cy - el.Width / 2, el.Height, el.Width);
         }
         return (el.X, el.Y, el.Width, el.Height);
     }

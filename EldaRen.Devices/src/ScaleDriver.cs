@@ -50,16 +50,16 @@ namespace EldaRen.Devices
             if (string.IsNullOrWhiteSpace(raw)) return false;
 
             var text = raw.Trim();
-            var lower = text.ToUpperInvariant();
+            var upper = text.ToUpperInvariant();
             // An unstable or error marker forces false. Otherwise the result is always true,
             // because the last alternative holds whenever US is absent.
-            var isStable = !(lower.Contains("US", StringComparison.Ordinal) ||
-                             lower.Contains("UNSTABLE", StringComparison.Ordinal) ||
-                             lower.Contains("OL", StringComparison.Ordinal) ||
-                             lower.Contains("ERR", StringComparison.Ordinal)) &&
-                           (lower.Contains("ST", StringComparison.Ordinal) ||
-                            lower.Contains("STABLE", StringComparison.Ordinal) ||
-                            !lower.Contains("US", StringComparison.Ordinal));
+            var isStable = !(upper.Contains("US", StringComparison.Ordinal) ||
+                             upper.Contains("UNSTABLE", StringComparison.Ordinal) ||
+                             upper.Contains("OL", StringComparison.Ordinal) ||
+                             upper.Contains("ERR", StringComparison.Ordinal)) &&
+                           (upper.Contains("ST", StringComparison.Ordinal) ||
+                            upper.Contains("STABLE", StringComparison.Ordinal) ||
+                            !upper.Contains("US", StringComparison.Ordinal));
 
             // The last number in the line that parses is taken as the weight. Commas are read as
             // decimal points, so "1,250" means 1.250.
@@ -74,10 +74,10 @@ namespace EldaRen.Devices
 
             // KG anywhere wins. Without it, " G", a trailing G or GRAM marks grams: "1250 g" gives
             // 1.25 kg, while a bare "1250" is taken as 1250 kg.
-            var isGram = !lower.Contains("KG", StringComparison.Ordinal) &&
-                         (lower.Contains(" G", StringComparison.Ordinal) ||
-                          lower.EndsWith("G", StringComparison.Ordinal) ||
-                          lower.Contains("GRAM", StringComparison.Ordinal));
+            var isGram = !upper.Contains("KG", StringComparison.Ordinal) &&
+                         (upper.Contains(" G", StringComparison.Ordinal) ||
+                          upper.EndsWith("G", StringComparison.Ordinal) ||
+                          upper.Contains("GRAM", StringComparison.Ordinal));
             var kilogram = isGram ? value / 1000m : value;
 
             // The result is rounded to 3 decimals, which is whole grams.

@@ -13,7 +13,7 @@ public static class ScaleFileFormats
 public sealed record ScaleDeviceSettings
 {
     public bool Enabled { get; init; }
-    public string Brand { get; init; } = "CAS ER JR";
+    public string Brand { get; init; } = ScaleBrands.CasErJr;
     public string PortName { get; init; } = string.Empty;
     public int BaudRate { get; init; } = 9600;
     public int ReadTimeoutMs { get; init; } = 2500;
@@ -23,7 +23,7 @@ public sealed record ScaleDeviceSettings
 
     public ScaleDeviceSettings Normalize() => this with
     {
-        Brand = string.IsNullOrWhiteSpace(Brand) ? "CAS ER JR" : Brand.Trim(),
+        Brand = string.IsNullOrWhiteSpace(Brand) ? ScaleBrands.CasErJr : Brand.Trim(),
         PortName = (PortName ?? string.Empty).Trim().ToUpperInvariant(),
         BaudRate = BaudRate <= 0 ? 9600 : BaudRate,
         ReadTimeoutMs = Math.Clamp(ReadTimeoutMs, 500, 15000),

@@ -13,7 +13,7 @@ public sealed class SerialScaleService : IScaleService, IDisposable
         => Task.Run(() =>
         {
             var driver = ScaleDriverFactory.Create(settings.Brand);
-            using var port = OpenPort(settings);
+            using var port = CreatePort(settings);
             // Opening is separated so a port that cannot be opened is reported with its name, not
             // as a missing reply.
             try { port.Open(); }
@@ -36,7 +36,7 @@ public sealed class SerialScaleService : IScaleService, IDisposable
                     // Waits for at least one line terminator so a half-received frame is never
                     // judged.
                     if (!raw.Contains('\r') && !raw.Contains('\n')) continue;
-                    if (driver.Brand == "Seles")
+                    if (driver.Brand == ScaleBrands.Seles)
                         foreach (var l in raw.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))
                             FileLogger.Write("Scale", "seles-raw", l.Trim());
                     foreach (var line in raw.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))
@@ -60,13 +60,13 @@ public sealed class SerialScaleService : IScaleService, IDisposable
         => Task.Run(() =>
         {
             var driver = ScaleDriverFactory.Create(settings.Brand);
-            using var port = OpenPort(settings);
+            using var port = CreatePort(settings);
             port.Open();
             try
             {
                 SendCommands(port, driver);
-                const int retry = 8000;
-                var deadline = DateTime.UtcNow.AddMilliseconds(retry);
+                const int readWindowMs = 8000;
+                var deadline = DateTime.UtcNow.AddMilliseconds(readWindowMs);
                 var buffer = new StringBuilder();
                 var chunk = new byte[256];
                 while (DateTime.UtcNow < deadline)
@@ -94,7 +94,7 @@ public sealed class SerialScaleService : IScaleService, IDisposable
                             // values keep the loop reading until the 8 s deadline.
                             if (reading is { IsStable: true, WeightKg: > 0 }) return reading.WeightKg;
                         }
-                        else if (driver.Brand == "Seles" && unparsedCount < 5)
+                        else if (driver.Brand == ScaleBrands.Seles && unparsedCount < 5)
                         {
                             unparsedCount++;
                             FileLogger.Write("Scale", "seles-unparsed", line.Trim());
@@ -114,7 +114,7 @@ public sealed class SerialScaleService : IScaleService, IDisposable
     /// Only builds the port; callers open it themselves so they can handle open errors their own
     /// way.
     /// </summary>
-    private static SerialPort OpenPort(ScaleConnectionSettings settings)
+    private static SerialPort CreatePort(ScaleConnectionSettings settings)
     {
         if (string.IsNullOrWhiteSpace(settings.PortOrIp))
             throw new InvalidOperationException("Terazi portu seçilmedi.");

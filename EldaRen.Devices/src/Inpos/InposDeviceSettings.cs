@@ -1,6 +1,6 @@
 namespace EldaRen.Devices.Inpos;
 
-/// <summary>Runtime settings for <see cref="IndaPosEcr"/>.</summary>
+/// <summary>Runtime settings for <see cref="InposFiscalService"/>.</summary>
 public sealed record InposDeviceSettings(
     bool Enabled,
     string LibraryDirectory,

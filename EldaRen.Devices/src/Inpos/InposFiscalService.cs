@@ -391,7 +391,7 @@ public sealed class InposFiscalService
             try
             {
                 Step("Bağlanıyor...");
-                var init = InitReceipt(ctx, s, timeout);
+                var init = InitializeDevice(ctx, s, timeout);
                 if (!InposNative.IsNoError(ctx, init))
                     return InposSaleResult.Fail(InposNative.ConnectionErrorMessage(s, "Initialize", init));
 
@@ -616,12 +616,12 @@ public sealed class InposFiscalService
             : (false, "INPOS mali kontrol başarısız:\n" + string.Join("\n", errors), prepared);
     }
 
-    static object InitReceipt(InposContext ctx, InposDeviceSettings s, uint timeout)
+    static object InitializeDevice(InposContext ctx, InposDeviceSettings s, uint timeout)
         => InposNative.Call(ctx, "Initialize",
             (uint)Math.Max(s.ApplicationNo, 1),
             s.SerialNo ?? string.Empty,
             s.IpAddress ?? "127.0.0.1",
-            (ushort)Math.Clamp(s.Port, 1, 65535),
+            (ushort)Math.Clamp(s.Port, 1, ushort.MaxValue),
             timeout);
 
     static bool Is(Type t, object? v, string name) => InposNative.IsEnumValue(t, v, name);
@@ -650,8 +650,8 @@ public sealed class InposFiscalService
                 return InposResult.Fail($"INPOS login hatası: {InposNative.EnumName(le)}");
         }
 
-        var z = InposNative.GetEcrState(ctx, timeout, out var e2);
-        if (InposNative.IsEnumValue(ctx.EcrStateType, z, "InposEcrZReportRequired"))
+        var ecrState = InposNative.GetEcrState(ctx, timeout, out var e2);
+        if (InposNative.IsEnumValue(ctx.EcrStateType, ecrState, "InposEcrZReportRequired"))
         {
             var ze = InposNative.Call(ctx, "ZReport");
             if (!InposNative.IsNoError(ctx, ze))
@@ -692,7 +692,7 @@ public sealed class InposFiscalService
 
         if (Is(ctx.EcrStateType, ecr, "InposEcrInitialization"))
         {
-            var init = InitReceipt(ctx, s, timeout);
+            var init = InitializeDevice(ctx, s, timeout);
             if (!InposNative.IsNoError(ctx, init)) return InposSaleResult.Fail($"INPOS initialize hatası: {InposNative.EnumName(init)}");
             ecr = SafeEcr(ctx, timeout, out e1, "PREPARE_AFTER_INIT");
             if (!InposNative.IsNoError(ctx, e1)) return InposSaleResult.Fail($"INPOS initialize sonrası durum alınamadı: {InposNative.EnumName(e1)}");
@@ -784,7 +784,7 @@ public sealed class InposFiscalService
         catch (Exception) when (ctx.Settings is not null)
         {
             InposNative.CloseWithTimeout(ctx, "RECONNECT_CALL");
-            var init = InitReceipt(ctx, s, timeout);
+            var init = InitializeDevice(ctx, s, timeout);
             if (!InposNative.IsNoError(ctx, init)) throw;
             return InposNative.Call(ctx, method, args);
         }
@@ -924,7 +924,7 @@ public sealed class InposFiscalService
         // The attempt cap and the deadline both bound the loop. For card: 25000/500 = 50, Max(50,
         // 50) = 50 polls. For cash: 45000/500 = 90 polls. Each poll also spends up to timeout on
         // the state read, so the deadline usually ends the loop first.
-        int maxTry = hasCard ? Math.Max(CardWaitMs / 500, 50) : Math.Max((int)(CashFinalizeWaitMs / 500), 90);
+        int maxTry = hasCard ? Math.Max(CardWaitMs / 500, 50) : Math.Max(CashFinalizeWaitMs / 500, 90);
         bool reEndTried = false;
 
         for (int i = 0; i < maxTry; i++)
@@ -979,13 +979,13 @@ public sealed class InposFiscalService
             object?[] args = [timeout, sale, totals, receipt];
             var err = InposNative.Invoke(ctx, "SaleState", args);
             if (!InposNative.IsNoError(ctx, err)) return false;
-            uint rcv = InposNative.ReadUInt(ctx.ReceiptType, args[3], "receiptNo");
+            uint receiptNo = InposNative.ReadUInt(ctx.ReceiptType, args[3], "receiptNo");
             uint z = InposNative.ReadUInt(ctx.ReceiptType, args[3], "zNo");
             // The context keeps the last non-zero receipt and Z numbers. A reply with both numbers
             // zero leaves the previous values in place.
-            if (rcv > 0 || z > 0)
+            if (receiptNo > 0 || z > 0)
             {
-                ctx.CurrentReceiptNo = rcv;
+                ctx.CurrentReceiptNo = receiptNo;
                 ctx.CurrentZNo = z;
             }
             count = InposNative.ReadUInt(ctx.SaleTotalsType, args[2], "itemCount");
@@ -1011,8 +1011,8 @@ public sealed class InposFiscalService
             for (int attempt = 1; attempt <= 10; attempt++)
             {
                 receipt = Activator.CreateInstance(ctx.ReceiptType, ctx.CurrentReceiptNo, ctx.CurrentZNo, 0u, 0u)!;
-                object totalsReceipt = Activator.CreateInstance(ctx.SaleTotalsType, 0u)!;
-                object?[] args = [timeout, receipt, totalsReceipt];
+                object totals = Activator.CreateInstance(ctx.SaleTotalsType, 0u)!;
+                object?[] args = [timeout, receipt, totals];
                 var err = InposNative.Invoke(ctx, "ReceiptData", args);
                 receipt = args[1]!;
                 if (InposNative.IsNoError(ctx, err)

@@ -53,15 +53,14 @@ internal static class InposNative
 
     internal static string ResolveLibraryDirectory(InposDeviceSettings settings)
     {
-        const string defaultDir = "C:\\QUAVEVEL\\INPOS";
         // DLL'ler varsayılan INPOS kurulum yolunda varsa ayarlanan klasör onu ezmesin.
-        if (File.Exists(Path.Combine(defaultDir, "InposExt.Net.dll")))
-            return defaultDir;
+        if (File.Exists(Path.Combine(InposDeviceSettings.DefaultLibraryDirectory, "InposExt.Net.dll")))
+            return InposDeviceSettings.DefaultLibraryDirectory;
         // A null or blank setting, or a folder that does not exist, falls back to the default
         // folder.
         string configured = (settings.LibraryDirectory ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(configured) || !Directory.Exists(configured))
-            return defaultDir;
+            return InposDeviceSettings.DefaultLibraryDirectory;
         return configured;
     }
 

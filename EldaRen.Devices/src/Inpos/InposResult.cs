@@ -6,11 +6,11 @@ public sealed record InposResult(bool Success, string Message)
     public static InposResult Ok(string message) => new(true, message);
     public static InposResult Fail(string message) => new(false, message);
 }
-/// <summary>Outcome of a FIRST_LINE sale attempt, including fiscal receipt data.</summary>
-/// <param name="Success"><c>true</c> when the ECR is done with the operation (or no ISPOS library is in use).</param>
+/// <summary>Outcome of an INPOS sale attempt, including fiscal receipt data.</summary>
+/// <param name="Success"><c>true</c> when the ECR is done with the operation (or no INPOS library is in use).</param>
 /// <param name="Message">ECR response message or local error.</param>
-/// <param name="ReceiptNo">ECR fiscal receipt number (FBON).</param>
-/// <param name="ZNo">ECR fiscal Z number (ZNUM).</param>
+/// <param name="ReceiptNo">ECR fiscal receipt number (receiptNo).</param>
+/// <param name="ZNo">ECR fiscal Z number (zNo).</param>
 public sealed record InposSaleResult(bool Success, string Message, uint ReceiptNo, uint ZNo)
 {
     public static InposSaleResult Ok(uint receiptNo, uint zNo) => new(true, string.Empty, receiptNo, zNo);
