@@ -102,13 +102,13 @@ public sealed class InvoiceService
             {
                 if (l.Quantity <= 0m) throw new EkoValidationException("Miktar sıfırdan büyük olmalı.");
                 if (l.DiscountAmount < 0m) throw new EkoValidationException("İskonto negatif olamaz.");
-                Product db = await _db.Products.FirstOrDefaultAsync(x => x.Id == l.ProductId, ct).ConfigureAwait(false)
+                Product product = await _db.Products.FirstOrDefaultAsync(x => x.Id == l.ProductId, ct).ConfigureAwait(false)
                              ?? throw new EkoValidationException("Ürün bulunamadı.");
-                if (!db.IsActive) throw new EkoValidationException("Ürün pasif: " + db.Name);
-                decimal price = l.UnitPrice ?? (m.Direction == "PURCHASE" ? db.BuyPrice : db.SalePrice);
-                if (price < 0m) throw new EkoValidationException("Fiyat negatif olamaz: " + db.Name);
-                products.Add(db);
-                cartLines.Add(new CartLine(l.Quantity, price, db.TaxRate, l.DiscountAmount));
+                if (!product.IsActive) throw new EkoValidationException("Ürün pasif: " + product.Name);
+                decimal price = l.UnitPrice ?? (m.Direction == "PURCHASE" ? product.BuyPrice : product.SalePrice);
+                if (price < 0m) throw new EkoValidationException("Fiyat negatif olamaz: " + product.Name);
+                products.Add(product);
+                cartLines.Add(new CartLine(l.Quantity, price, product.TaxRate, l.DiscountAmount));
             }
             // No cart-level discount or rounding is applied; only per-line discounts count.
             CartTotals totals = MoneyCalculationService.CalculateCart(cartLines, 0m, 0m);
@@ -132,65 +132,65 @@ public sealed class InvoiceService
             bool allowNegStock = allowNeg != "0";
             for (int i = 0; i < m.Lines.Count; i++)
             {
-                Product db = products[i];
+                Product product = products[i];
                 InvoiceLineInput l = m.Lines[i];
                 // Recomputed the same way as in the first loop, so it matches the price used for
                 // the totals.
-                decimal price = l.UnitPrice ?? (m.Direction == "PURCHASE" ? db.BuyPrice : db.SalePrice);
+                decimal price = l.UnitPrice ?? (m.Direction == "PURCHASE" ? product.BuyPrice : product.SalePrice);
                 decimal gross = MoneyCalculationService.LineGross(l.Quantity, price, l.DiscountAmount);
                 // Sales cost falls back to BuyPrice while no average cost exists yet.
-                decimal cost = m.Direction == "PURCHASE" ? price : (db.AverageCost > 0m ? db.AverageCost : db.BuyPrice);
+                decimal cost = m.Direction == "PURCHASE" ? price : (product.AverageCost > 0m ? product.AverageCost : product.BuyPrice);
                 _db.InvoiceItems.Add(new InvoiceItem
                 {
                     InvoiceId = invoice.Id,
                     LineNumber = i + 1,
-                    ProductId = db.Id,
-                    ProductName = db.Name,
-                    UnitCode = db.UnitCode,
+                    ProductId = product.Id,
+                    ProductName = product.Name,
+                    UnitCode = product.UnitCode,
                     Quantity = l.Quantity,
                     UnitPrice = MoneyCalculationService.Round(price),
                     DiscountAmount = MoneyCalculationService.Round(l.DiscountAmount),
-                    TaxRate = db.TaxRate,
-                    TaxAmount = MoneyCalculationService.ExtractTax(gross, db.TaxRate),
+                    TaxRate = product.TaxRate,
+                    TaxAmount = MoneyCalculationService.ExtractTax(gross, product.TaxRate),
                     LineTotal = gross,
                     UnitCost = cost
                 });
 
                 // Throwing here rolls back everything, including the invoice saved above.
-                if (sign < 0 && !allowNegStock && db.StockQuantity - l.Quantity < 0m)
-                    throw new EkoValidationException($"Yetersiz stok: {db.Name} (kalan: {db.StockQuantity:N2})");
+                if (sign < 0 && !allowNegStock && product.StockQuantity - l.Quantity < 0m)
+                    throw new EkoValidationException($"Yetersiz stok: {product.Name} (kalan: {product.StockQuantity:N2})");
 
                 // Compared with BuyPrice before it is updated, so only real changes are written to
                 // history.
-                if (sign > 0 && price != db.BuyPrice)
+                if (sign > 0 && price != product.BuyPrice)
                 {
                     _db.PriceHistory.Add(new ProductPriceHistory
                     {
-                        ProductId = db.Id,
+                        ProductId = product.Id,
                         OccurredAt = invoice.OccurredAt,
                         BuyPrice = MoneyCalculationService.Round(price),
-                        SalePrice = db.SalePrice,
+                        SalePrice = product.SalePrice,
                         Source = "PURCHASE",
                         ReferenceType = "INVOICE",
                         ReferenceId = invoice.Id,
                         Username = username
                     });
-                    db.BuyPrice = MoneyCalculationService.Round(price);
+                    product.BuyPrice = MoneyCalculationService.Round(price);
                 }
                 // Must run before StockQuantity is increased: the average weights the old stock.
                 // Example: 10 at 5 plus 10 at 8 gives 6.5.
-                if (sign > 0 && price > 0m) db.AverageCost = MovingAverage(db.StockQuantity, db.AverageCost, l.Quantity, price);
-                db.StockQuantity = MoneyCalculationService.Round(db.StockQuantity + sign * l.Quantity);
-                db.Version++;
+                if (sign > 0 && price > 0m) product.AverageCost = MovingAverage(product.StockQuantity, product.AverageCost, l.Quantity, price);
+                product.StockQuantity = MoneyCalculationService.Round(product.StockQuantity + sign * l.Quantity);
+                product.Version++;
                 // Type is "PURCHASE" for both directions; Direction holds the sign.
                 _db.StockMovements.Add(new StockMovement
                 {
-                    ProductId = db.Id,
+                    ProductId = product.Id,
                     OccurredAt = invoice.OccurredAt,
                     Type = "PURCHASE",
                     Direction = sign,
                     Quantity = l.Quantity,
-                    BalanceAfter = db.StockQuantity,
+                    BalanceAfter = product.StockQuantity,
                     ReferenceType = "INVOICE",
                     ReferenceId = invoice.Id,
                     UnitCost = cost
@@ -287,20 +287,20 @@ public sealed class InvoiceService
         int sign = invoice.Direction == "PURCHASE" ? 1 : -1;
         foreach (InvoiceItem item in invoice.Items)
         {
-            Product? db = await _db.Products.FindAsync(new object?[] { item.ProductId }, ct).ConfigureAwait(false);
+            Product? product = await _db.Products.FindAsync(new object?[] { item.ProductId }, ct).ConfigureAwait(false);
             // Items whose product no longer exists are skipped without a movement.
-            if (db == null) continue;
+            if (product == null) continue;
             // No negative-stock check here, so cancelling a purchase can leave stock below zero.
-            db.StockQuantity = MoneyCalculationService.Round(db.StockQuantity - sign * item.Quantity);
-            db.Version++;
+            product.StockQuantity = MoneyCalculationService.Round(product.StockQuantity - sign * item.Quantity);
+            product.Version++;
             _db.StockMovements.Add(new StockMovement
             {
-                ProductId = db.Id,
+                ProductId = product.Id,
                 OccurredAt = DateTime.Now,
                 Type = "PURCHASE",
                 Direction = -sign,
                 Quantity = item.Quantity,
-                BalanceAfter = db.StockQuantity,
+                BalanceAfter = product.StockQuantity,
                 ReferenceType = "INVOICE_REVERSE",
                 ReferenceId = invoice.Id,
                 Note = note,

@@ -540,7 +540,7 @@ public sealed class ProductService
                                                    CancellationToken ct = default)
     {
         // Önekin ilk iki karakteri rakamsa önek olarak kullanılır; değilse 20.
-        string prefix = new string((prefixHint ?? string.Empty).Trim().Take(2).ToArray().Where(char.IsDigit).ToArray());
+        string prefix = new string((prefixHint ?? string.Empty).Trim().Take(2).Where(char.IsDigit).ToArray());
         // Only a two-digit prefix is accepted. A hint with a non-digit among its first two
         // characters, or shorter than two, falls back to 20.
         if (prefix.Length < 2) prefix = "20";
@@ -632,9 +632,9 @@ public sealed class ProductService
         else
         {
             // A PLU already held by this same product is not treated as a conflict.
-            var owner = await db.ScaleProducts.AnyAsync(s => s.ProductId != productId && s.Plu == plu, ct)
+            var pluTaken = await db.ScaleProducts.AnyAsync(s => s.ProductId != productId && s.Plu == plu, ct)
                             .ConfigureAwait(false);
-            if (owner) throw new EkoValidationException($"Bu PLU başka üründe kullanılıyor: {plu}");
+            if (pluTaken) throw new EkoValidationException($"Bu PLU başka üründe kullanılıyor: {plu}");
 
             var p = await db.Products.FindAsync(new object[] { productId }, ct).ConfigureAwait(false)
                     ?? throw new EkoValidationException("Ürün bulunamadı.");

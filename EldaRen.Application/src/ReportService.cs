@@ -260,11 +260,11 @@ public sealed class ReportService
 
         // Collection leaves out credit-sale ("VERESIYE") amounts and refunds; "LIMIT" payments are
         // included.
-        var nakit = R2(rows.Where(p => p.Method != "VERESIYE" && !p.IsRefund).Sum(p => p.Amount));
+        var tahsilat = R2(rows.Where(p => p.Method != "VERESIYE" && !p.IsRefund).Sum(p => p.Amount));
         var iade = R2(rows.Where(p => p.IsRefund).Sum(p => p.Amount));
         return new ReportResult("Kasa Raporu", dt, new (string, string)[]
         {
-            ("Tahsilat", $"{nakit:N2} TL"),
+            ("Tahsilat", $"{tahsilat:N2} TL"),
             ("İade", $"{iade:N2} TL"),
             ("Veresiye", $"{R2(rows.Where(p => p.Method == "VERESIYE").Sum(p => p.Amount)):N2} TL"),
             ("Para üstü", $"{R2(rows.Sum(p => p.ChangeAmount)):N2} TL")
@@ -575,9 +575,9 @@ public sealed class ReportService
             decimal qty = R2(g.Sum(i => i.CountedQuantity));
             products.TryGetValue(g.Key, out var p);
             decimal cost = p is null ? 0m : (p.AverageCost > 0 ? p.AverageCost : p.BuyPrice);
-            var sale = p?.SalePrice ?? 0m;
+            var salePrice = p?.SalePrice ?? 0m;
             dt.Rows.Add(g.First().ProductCode, g.First().ProductName,
-                qty, R2(qty * cost), R2(qty * sale));
+                qty, R2(qty * cost), R2(qty * salePrice));
         }
 
         summary.Add(("Parti", $"{batch.BatchNumber} • {batch.FinalizedAt:dd.MM.yyyy HH:mm}"));

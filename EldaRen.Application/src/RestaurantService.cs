@@ -118,7 +118,7 @@ public sealed class RestaurantService
 
         // An empty colour falls back to the default blue. A valid code is stored upper-cased so
         // #e3f2fd and #E3F2FD save the same.
-        entity.Color = string.IsNullOrWhiteSpace(color) ? "#2196F3" : color.Trim().ToUpperInvariant();
+        entity.Color = string.IsNullOrWhiteSpace(color) ? ColorCodes.Default : color.Trim().ToUpperInvariant();
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
         return entity;
     }
@@ -1381,9 +1381,9 @@ public sealed class RestaurantService
         }
 
         // Only lines not yet sent are printed, so sending twice never prints a line again.
-        var fresh = order.Items.Where(i => !i.SentToKitchen).OrderBy(i => i.Id).ToList();
+        var unsent = order.Items.Where(i => !i.SentToKitchen).OrderBy(i => i.Id).ToList();
 
-        if (fresh.Count == 0)
+        if (unsent.Count == 0)
         {
             return new List<KitchenSlip>();
         }
@@ -1405,7 +1405,7 @@ public sealed class RestaurantService
         // Yazıcıya göre grupla
         var groups = new Dictionary<int, List<ResOrderItem>>();
 
-        foreach (ResOrderItem i in fresh)
+        foreach (ResOrderItem i in unsent)
         {
             int printerId = mapByProduct.TryGetValue(i.ProductId ?? -1, out ResPrinterMap? m)
                 ? m.PrinterId : defaultPrinter.Id;
@@ -1438,12 +1438,12 @@ public sealed class RestaurantService
 
         // Lines are flagged as sent only after all slips are built. The flag is saved before the
         // slips are returned, so a print failure afterwards does not resend them.
-        foreach (ResOrderItem i in fresh)
+        foreach (ResOrderItem i in unsent)
         {
             i.SentToKitchen = true;
         }
 
-        Log(order, order.TableId, order.WaiterId, order.WaiterName, "Mutfak", fresh.Count + " satir " + slips.Count + " yaziciya gonderildi.");
+        Log(order, order.TableId, order.WaiterId, order.WaiterName, "Mutfak", unsent.Count + " satir " + slips.Count + " yaziciya gonderildi.");
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
 
         return slips;

@@ -71,7 +71,7 @@ public sealed class SaleService
             }
 
             // Every method except VERESIYE counts here, including CARD and LIMIT.
-            var paidCash = payments.Where(p => p.Method != "VERESIYE").Sum(p => p.Amount);
+            var paidNonCredit = payments.Where(p => p.Method != "VERESIYE").Sum(p => p.Amount);
             if (cartDiscount < 0) throw new EkoValidationException("İskonto negatif olamaz.");
             // Change comes from what was handed over: Amount is the part applied to the sale,
             // ReceivedAmount the money given (e.g. 18 applied from 20 cash gives 2 change).
@@ -97,7 +97,7 @@ public sealed class SaleService
                         $"limitten istenen: {limitPaid:N2} TL.");
             }
 
-            var covered = paidCash + veresiye;
+            var covered = paidNonCredit + veresiye;
             // Same half-cent tolerance. Payments may exceed the total, and the excess becomes
             // change, but they may not fall short.
             if (covered + 0.005m < totals.GrandTotal)
@@ -125,7 +125,7 @@ public sealed class SaleService
                 DiscountTotal = totals.CartDiscount,
                 TaxTotal = totals.TaxTotal,
                 GrandTotal = totals.GrandTotal,
-                PaidTotal = MoneyCalculationService.Round(paidCash + veresiye),
+                PaidTotal = MoneyCalculationService.Round(paidNonCredit + veresiye),
                 ChangeTotal = totals.ChangeTotal,
                 FiscalDocumentNo = string.IsNullOrWhiteSpace(fiscalDocumentNo) ? null : fiscalDocumentNo.Trim()
             };
@@ -228,7 +228,7 @@ public sealed class SaleService
 
             // Unpaid remainder after every non-VERESIYE payment. For example, a total of 150.00
             // with 100.00 paid in cash gives a debt of 50.00.
-            var debtAmount = MoneyCalculationService.Round(totals.GrandTotal - paidCash);
+            var debtAmount = MoneyCalculationService.Round(totals.GrandTotal - paidNonCredit);
             // Debt is booked only for a known customer, and only when credit was used or payments
             // fell short.
             if (debtAmount > 0 && customer is not null && (veresiye > 0 || covered < totals.GrandTotal))

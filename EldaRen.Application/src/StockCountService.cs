@@ -319,13 +319,13 @@ public sealed class StockCountService(EkoDbContext db)
             var diff = MoneyCalculationService.Round(i.CountedQuantity - i.OnHandQuantity);
             if (onlyDiff && diff == 0) continue;
 
-            var sale = p?.SalePrice ?? 0m;
+            var salePrice = p?.SalePrice ?? 0m;
             // Cost uses the average cost when it is positive and falls back to the buy price
             // otherwise. A missing product values at 0. For example, a diff of -2 at a cost of
             // 7.50 gives -15.00.
             var cost = (p is not null && p.AverageCost > 0) ? p.AverageCost : (p?.BuyPrice ?? 0m);
             list.Add(new CountDiffRow(i.ProductCode, i.ProductName, i.OnHandQuantity, i.CountedQuantity,
-                diff, MoneyCalculationService.Round(diff * sale), MoneyCalculationService.Round(diff * cost)));
+                diff, MoneyCalculationService.Round(diff * salePrice), MoneyCalculationService.Round(diff * cost)));
         }
         return list;
     }
