@@ -82,12 +82,11 @@ public partial class App : System.Windows.Application
         };
 
         // This handler only logs; it does not keep the process alive.
-        AppDomain.CurrentDomain.UnhandledException += (_, cow) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
             try
             {
-                string? h = (cow.ExceptionObject as Exception)?.ToString();
-                FileLogger.Write("App", "fatal", h ?? "?");
+                FileLogger.Write("App", "fatal", (args.ExceptionObject as Exception)?.ToString() ?? "?");
             }
             catch { }
         };

@@ -81,7 +81,7 @@ public partial class CountDifferenceWindow : Window
 
     private void AddCard(string label, string value)
     {
-        var panel = new System.Windows.Controls.Border
+        var card = new System.Windows.Controls.Border
         {
             Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(227, 242, 253)),
             CornerRadius = new System.Windows.CornerRadius(6),
@@ -91,8 +91,8 @@ public partial class CountDifferenceWindow : Window
         var stack = new System.Windows.Controls.StackPanel();
         stack.Children.Add(new System.Windows.Controls.TextBlock { Text = label, FontSize = 12, Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Gray) });
         stack.Children.Add(new System.Windows.Controls.TextBlock { Text = value, FontSize = 15, FontWeight = System.Windows.FontWeights.SemiBold });
-        panel.Child = stack;
-        SummaryPanel.Children.Add(panel);
+        card.Child = stack;
+        SummaryPanel.Children.Add(card);
     }
 
     private void Excel_Click(object sender, RoutedEventArgs e)

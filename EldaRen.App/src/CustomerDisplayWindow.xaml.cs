@@ -98,8 +98,7 @@ public partial class CustomerDisplayWindow : Window
         WelcomeText.Text = "SATIŞ";
         // The lines are copied into a list once, so the grid gets a stable collection rather than
         // a lazy sequence.
-        var list = lines.ToList();
-        LinesGrid.ItemsSource = list;
+        LinesGrid.ItemsSource = lines.ToList();
         // The grid scrolls to the last line so the newest item stays visible as the cart grows.
         if (LinesGrid.Items.Count > 0) LinesGrid.ScrollIntoView(LinesGrid.Items[^1]);
         TotalText.Text = grandTotal;

@@ -35,9 +35,9 @@ public partial class CustomerLimitListWindow : Window
     {
         try
         {
-            var rows = await _service.SearchAsync(DateTime.Today.AddDays(-90), DateTime.Today, SearchBox.Text, 1, 200);
-            VoucherGrid.ItemsSource = rows.Items;
-            PageInfo.Text = $"{rows.TotalCount} fiş";
+            var page = await _service.SearchAsync(DateTime.Today.AddDays(-90), DateTime.Today, SearchBox.Text, 1, 200);
+            VoucherGrid.ItemsSource = page.Items;
+            PageInfo.Text = $"{page.TotalCount} fiş";
             // Clears the lines grid because the previous selection may no longer be in the
             // refreshed voucher list.
             LineGrid.ItemsSource = null;

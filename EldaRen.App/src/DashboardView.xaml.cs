@@ -49,11 +49,11 @@ public partial class DashboardView : UserControl
 
             // KPI kartları
             KpiPanel.Children.Clear();
-            AddKpi("BUGÜNKÜ CİRO", $"{sl(sales, "Ciro"):N2} TL", 0,
-                $"{sales.Table.Rows.Count} gün • {sl(sales, "Satış adedi"):N0} satış");
-            AddKpi("BUGÜNKÜ KÂR", $"{sl(profit, "Brüt kâr"):N2} TL", 1,
+            AddKpi("BUGÜNKÜ CİRO", $"{SummaryNumber(sales, "Ciro"):N2} TL", 0,
+                $"{sales.Table.Rows.Count} gün • {SummaryNumber(sales, "Satış adedi"):N0} satış");
+            AddKpi("BUGÜNKÜ KÂR", $"{SummaryNumber(profit, "Brüt kâr"):N2} TL", 1,
                 "Marj " + (profit.Summary.FirstOrDefault(s => s.Label == "Marj").Value ?? "-"));
-            AddKpi("ORT. SEPET", $"{sl(sales, "Ort. sepet"):N2} TL", 2, "bugün");
+            AddKpi("ORT. SEPET", $"{SummaryNumber(sales, "Ort. sepet"):N2} TL", 2, "bugün");
             AddKpi("KRİTİK STOK", $"{stock.Table.Rows.Count} çeşit", 3, "tamamlanacak sayım");
 
             // 3D GRAFİKLER
@@ -94,9 +94,9 @@ public partial class DashboardView : UserControl
         catch { FxText.Text = "Çevrimdışı — kur alınamadı."; }
     }
 
-    private void AddKpi(string label, string value, int color, string sub)
+    private void AddKpi(string label, string value, int colorIndex, string sub)
     {
-        var (accent, tint) = KpiColors[color % KpiColors.Length];
+        var (accent, tint) = KpiColors[colorIndex % KpiColors.Length];
         var card = new Border
         {
             Background = new SolidColorBrush(System.Windows.Media.Colors.White),
@@ -116,7 +116,7 @@ public partial class DashboardView : UserControl
     }
 
     /// <summary>Label'a göre summary değeri sayı çek ("1.234,56 TL" → decimal); yok/çözülmezse 0.</summary>
-    internal static decimal sl(ReportResult r, string label)
+    internal static decimal SummaryNumber(ReportResult r, string label)
     {
         var raw = r.Summary.FirstOrDefault(s => s.Label == label).Value;
         return raw != null && decimal.TryParse(raw.Split(' ')[0].Trim('%'), System.Globalization.NumberStyles.Number,

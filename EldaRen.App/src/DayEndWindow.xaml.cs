@@ -105,10 +105,10 @@ public partial class DayEndWindow : Window
         var r = _record;
         const int w = 42; // 80mm, kenar payıyla
         string Center(string s) => s.Length >= w ? s[..w] : new string(' ', (w - s.Length) / 2) + s;
-        void Split(StringBuilder sb, string l, string v)
+        void AppendRow(StringBuilder sb, string label, string value)
         {
-            var d = Math.Max(1, w - l.Length - v.Length);
-            sb.AppendLine(l + new string(' ', d) + v);
+            var d = Math.Max(1, w - label.Length - value.Length);
+            sb.AppendLine(label + new string(' ', d) + value);
         }
         var shopName = _db.Settings.Find("shop.name")?.Value?.Trim();
         var sb = new StringBuilder();
@@ -116,18 +116,18 @@ public partial class DayEndWindow : Window
         sb.AppendLine(Center($"GÜN SONU — {r.Day:dd.MM.yyyy}"));
         sb.AppendLine(Center($"Alınma: {r.CreatedAt:dd.MM.yyyy HH:mm:ss}"));
         sb.AppendLine(new string('-', w));
-        Split(sb, "Satış adedi", r.SaleCount.ToString());
-        Split(sb, "Brüt ciro", $"{r.GrossTotal:N2}");
-        Split(sb, "İskonto", $"-{r.DiscountTotal:N2}");
-        Split(sb, "KDV", $"{r.TaxTotal:N2}");
-        Split(sb, "GENEL TOPLAM", $"{r.GrandTotal:N2}");
-        Split(sb, "Nakit", $"{r.CashTotal:N2}");
-        Split(sb, "Kart", $"{r.CardTotal:N2}");
-        Split(sb, "Diğer", $"{r.OtherTotal:N2}");
-        Split(sb, "Veresiye", $"{r.CreditTotal:N2}");
-        Split(sb, "Para üstü", $"{r.ChangeTotal:N2}");
-        Split(sb, "İade", $"{r.ReturnCount}/{r.ReturnTotal:N2}");
-        Split(sb, "İptal", $"{r.CancelledCount}/{r.CancelledTotal:N2}");
+        AppendRow(sb, "Satış adedi", r.SaleCount.ToString());
+        AppendRow(sb, "Brüt ciro", $"{r.GrossTotal:N2}");
+        AppendRow(sb, "İskonto", $"-{r.DiscountTotal:N2}");
+        AppendRow(sb, "KDV", $"{r.TaxTotal:N2}");
+        AppendRow(sb, "GENEL TOPLAM", $"{r.GrandTotal:N2}");
+        AppendRow(sb, "Nakit", $"{r.CashTotal:N2}");
+        AppendRow(sb, "Kart", $"{r.CardTotal:N2}");
+        AppendRow(sb, "Diğer", $"{r.OtherTotal:N2}");
+        AppendRow(sb, "Veresiye", $"{r.CreditTotal:N2}");
+        AppendRow(sb, "Para üstü", $"{r.ChangeTotal:N2}");
+        AppendRow(sb, "İade", $"{r.ReturnCount}/{r.ReturnTotal:N2}");
+        AppendRow(sb, "İptal", $"{r.CancelledCount}/{r.CancelledTotal:N2}");
         sb.AppendLine(new string('-', w));
         return sb.ToString();
     }

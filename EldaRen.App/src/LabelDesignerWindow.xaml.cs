@@ -458,7 +458,7 @@ public partial class LabelDesignerWindow : Window
         // Offset of the cursor from the box's top-left corner in canvas px, so the element does
         // not jump to put its corner under the cursor while dragging.
         _dragOffset = new Point(p.X - el.X * Scale, p.Y - el.Y * Scale);
-        ((UIElement)sender).CaptureMouse();
+        b.CaptureMouse();
         // Same reason as for thumbs: the clicked box is replaced by RenderPaper, so capture is
         // moved to the new box that carries the same index tag.
         RenderPaper();
@@ -515,13 +515,13 @@ public partial class LabelDesignerWindow : Window
             _design.WidthMm,
             _design.HeightMm);
 
-        var nel = _design.Elements[_selected];
+        var moved = _design.Elements[_selected];
         foreach (var child in Paper.Children.OfType<Border>())
         {
             if (child.Tag is int idx && idx == _selected)
             {
-                Canvas.SetLeft(child, nel.X * Scale);
-                Canvas.SetTop(child, nel.Y * Scale);
+                Canvas.SetLeft(child, moved.X * Scale);
+                Canvas.SetTop(child, moved.Y * Scale);
                 break;
             }
         }

@@ -62,8 +62,8 @@ public partial class LabelQuickPrintWindow : Window
             // not driver copies.
             for (int i = 0; i < copies; i++)
             {
-                var bmp = LabelDesignRenderer.Render(item, design, DateTime.Today);
-                var page = new LabelVisual(bmp, LabelDesignRenderer.MmToPx(design.WidthMm), LabelDesignRenderer.MmToPx(design.HeightMm));
+                var visual = LabelDesignRenderer.Render(item, design, DateTime.Today);
+                var page = new LabelVisual(visual, LabelDesignRenderer.MmToPx(design.WidthMm), LabelDesignRenderer.MmToPx(design.HeightMm));
                 // A visual built in code has no layout pass, so measuring and arranging it here
                 // gives it a size before printing.
                 page.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));

@@ -335,7 +335,7 @@ public partial class MainWindow : Window
 
     protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e)
     {
-        var module = new Dictionary<Key, string>
+        var moduleByKey = new Dictionary<Key, string>
         {
             [Key.F1] = "satis",
             [Key.F2] = "stok",
@@ -349,9 +349,9 @@ public partial class MainWindow : Window
         };
         // Keys F1-F9 go through ShowModule, so permission and full-basket checks apply to
         // shortcuts as to buttons; other keys go to the base handler.
-        if (module.TryGetValue(e.Key, out var module0))
+        if (moduleByKey.TryGetValue(e.Key, out var module))
         {
-            ShowModule(module0);
+            ShowModule(module);
             e.Handled = true;
             return;
         }

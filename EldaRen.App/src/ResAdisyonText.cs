@@ -13,11 +13,11 @@ public static class ResAdisyonText
     public static string Build(ResOrder order, string tableName, string shopName, string shopPhone)
     {
         var sb = new StringBuilder();
-        sb.AppendLine(Tq(string.IsNullOrWhiteSpace(shopName) ? "QuaveVel Eko" : shopName.Trim()));
-        sb.AppendLine(Tq("ADİSYON (ÖDEME BELGESİ DEĞİLDİR)"));
-        sb.AppendLine(Tq((tableName ?? "?") + " • " + order.OrderNo));
-        sb.AppendLine(Tq($"{order.OpenedAt:dd.MM.yyyy HH:mm}"));
-        if (!string.IsNullOrWhiteSpace(order.WaiterName)) sb.AppendLine(Tq("Garson: " + order.WaiterName));
+        sb.AppendLine(Center(string.IsNullOrWhiteSpace(shopName) ? "QuaveVel Eko" : shopName.Trim()));
+        sb.AppendLine(Center("ADİSYON (ÖDEME BELGESİ DEĞİLDİR)"));
+        sb.AppendLine(Center((tableName ?? "?") + " • " + order.OrderNo));
+        sb.AppendLine(Center($"{order.OpenedAt:dd.MM.yyyy HH:mm}"));
+        if (!string.IsNullOrWhiteSpace(order.WaiterName)) sb.AppendLine(Center("Garson: " + order.WaiterName));
         sb.AppendLine(new string('-', 42));
         foreach (var it in order.Items.OrderBy(x => x.Id))
         {
@@ -33,7 +33,7 @@ public static class ResAdisyonText
             // Clamped at zero so overpayment never prints a negative remainder.
             Row("KALAN", $"{Math.Max(0m, order.GrandTotal - order.PaidTotal):N2}", sb);
         }
-        if (!string.IsNullOrWhiteSpace(shopPhone)) sb.AppendLine(Tq(shopPhone.Trim()));
+        if (!string.IsNullOrWhiteSpace(shopPhone)) sb.AppendLine(Center(shopPhone.Trim()));
         return sb.ToString();
     }
 
@@ -41,14 +41,14 @@ public static class ResAdisyonText
     /// Centres text within 42 columns; odd leftover space goes to the right, e.g. a 10-char string
     /// gets 16 leading spaces. Longer text is cut to its first 42 chars.
     /// </summary>
-    internal static string Tq(string s) => s.Length <= 42 ? new string(' ', (42 - s.Length) / 2) + s : s[..42];
+    internal static string Center(string s) => s.Length <= 42 ? new string(' ', (42 - s.Length) / 2) + s : s[..42];
 
     // Yardımcı: tablo satırı (iki kolon, tam 42 genişlik)
-    private static void Row(string l, string v, StringBuilder sb)
+    private static void Row(string label, string value, StringBuilder sb)
     {
         // At least one space separates the columns, so an overlong pair exceeds 42 chars instead
         // of merging.
-        int pad = Math.Max(1, 42 - l.Length - v.Length);
-        sb.AppendLine(l + new string(' ', pad) + v);
+        int pad = Math.Max(1, 42 - label.Length - value.Length);
+        sb.AppendLine(label + new string(' ', pad) + value);
     }
 }

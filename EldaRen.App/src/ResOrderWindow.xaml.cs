@@ -142,15 +142,15 @@ public partial class ResOrderWindow : Window
                 Width = 180, Height = 88,
                 Margin = new Thickness(5),
                 Tag = it.ProductId,
-                Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(it.Color ?? "#2196F3")),
+                Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(it.Color ?? ColorCodes.Default)),
                 Foreground = ColorPalette.ForegroundFor(it.Color)
             };
-            var qi = ProductImageStore.Load(it.ImagePath, 96);
+            var image = ProductImageStore.Load(it.ImagePath, 96);
             // If the image cannot be loaded, the button keeps its text-only content.
-            if (qi is not null)
+            if (image is not null)
             {
                 var sp = new StackPanel { Orientation = Orientation.Horizontal };
-                sp.Children.Add(new Image { Source = qi, Width = 56, Height = 56, Margin = new Thickness(0, 0, 8, 0) });
+                sp.Children.Add(new Image { Source = image, Width = 56, Height = 56, Margin = new Thickness(0, 0, 8, 0) });
                 sp.Children.Add(new TextBlock { Text = $"{it.Name}\n{it.Price:N2} ₺", FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
                 b.Content = sp;
             }

@@ -169,7 +169,7 @@ public partial class ResTablesWindow : Window
         GroupName.Text = g.Name;
         // Groups saved without a colour show the same default as the colour box's initial text, so
         // editing one never starts from an empty colour field.
-        GroupColor.Text = string.IsNullOrWhiteSpace(g.Color) ? "#2196F3" : g.Color;
+        GroupColor.Text = string.IsNullOrWhiteSpace(g.Color) ? ColorCodes.Default : g.Color;
         ColorPalette.ShowPreview(GroupColorPreview, GroupColor.Text);
     }
 
@@ -361,8 +361,8 @@ public partial class ResTablesWindow : Window
         if (!IsLoaded) return;
         try
         {
-            var sale = (ReceiptTypeBox.SelectedItem as string) == "Satış Fişi";
-            var value = sale ? "SALE" : "FISCAL";
+            var isSaleReceipt = (ReceiptTypeBox.SelectedItem as string) == "Satış Fişi";
+            var value = isSaleReceipt ? "SALE" : "FISCAL";
             var row = _db.Settings.Find("restaurant.receipt_type");
             if (row == null) _db.Settings.Add(new AppSetting { Key = "restaurant.receipt_type", Value = value });
             else row.Value = value;

@@ -155,12 +155,12 @@ public partial class SaleListWindow : Window
             header = shop is {Length: > 0} ? shop : "QuaveVel Eko";
         }
 
-        var btw = OkcSettingsStore.Load();
+        var okc = OkcSettingsStore.Load();
         // A missing terminal number defaults to "1"; the fiscal flag comes from the stored device
         // settings, not from the database.
         var text = ReceiptTextBuilder.Build(sale, header!, _db.Settings.Find("shop.address")?.Value,
             _db.Settings.Find("shop.phone")?.Value, _db.Settings.Find("pos.terminal_no")?.Value ?? "1",
-            btw.Enabled, sale.FiscalDocumentNo, footerMessage: _db.Settings.Find("receipt.footer")?.Value?.Trim());
+            okc.Enabled, sale.FiscalDocumentNo, footerMessage: _db.Settings.Find("receipt.footer")?.Value?.Trim());
         new ReceiptPreviewWindow(text) { Owner = this }.ShowDialog();
     }
 

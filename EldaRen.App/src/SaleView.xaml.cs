@@ -261,7 +261,7 @@ public partial class SaleView : UserControl
             {
                 Content = content,
                 Height = height, Margin = new Thickness(3), Tag = item.ProductId,
-                Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(item.Color ?? "#2196F3")),
+                Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(item.Color ?? ColorCodes.Default)),
                 Foreground = ColorPalette.ForegroundFor(item.Color)
             };
             b.Click += QuickButton_Click;
@@ -530,14 +530,14 @@ public partial class SaleView : UserControl
 
         try
         {
-            ScaleBarcode.Parsed? wb = null;
+            ScaleBarcode.Parsed? scaleCode = null;
             var product = await _products.FindByBarcodeAsync(code);
-            if (product is null && ScaleBarcode.TryParse(code, out wb))
-                product = await _products.FindByBarcodeAsync(wb!.ProductCode);
+            if (product is null && ScaleBarcode.TryParse(code, out scaleCode))
+                product = await _products.FindByBarcodeAsync(scaleCode!.ProductCode);
             if (product is not null)
             {
                 // Terazi barkodu gramaj taşır → stabil ikinci okuma denenmez, okutulan değer kullanılır
-                if (wb is not null) await AddToCartAsync(product, wb.Kilograms, skipScaleRead: true);
+                if (scaleCode is not null) await AddToCartAsync(product, scaleCode.Kilograms, skipScaleRead: true);
                 else await AddToCartAsync(product, 1m);
                 return;
             }
@@ -581,11 +581,11 @@ public partial class SaleView : UserControl
             var after = product.StockQuantity - (inCart + qty);
             if (after <= 0)
             {
-                var yes = System.Windows.MessageBox.Show(
+                var answer = System.Windows.MessageBox.Show(
                     $"{product.Name}\nStok: {product.StockQuantity:N2}\nSatıştan sonra: {after:N2}\n\n" +
                     "Devam edilsin mi?\n(Evet = Devam Et, Hayır = Dur)",
                     "Stok uyarısı", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                if (yes != MessageBoxResult.Yes) return;
+                if (answer != MessageBoxResult.Yes) return;
             }
         }
 
@@ -1262,8 +1262,8 @@ public partial class SaleView : UserControl
         var error = firstError;
         while (true)
         {
-            var card = new CardRetryWindow(OkcSettingsStore.Load().Brand, error) { Owner = owner };
-            if (card.ShowDialog() != true || card.SelectedAction != CardRetryAction.Retry)
+            var retryWindow = new CardRetryWindow(OkcSettingsStore.Load().Brand, error) { Owner = owner };
+            if (retryWindow.ShowDialog() != true || retryWindow.SelectedAction != CardRetryAction.Retry)
             {
                 await CancelOpenFiscalAsync();
                 System.Windows.MessageBox.Show(
@@ -1502,7 +1502,7 @@ public partial class SaleView : UserControl
             // Quiet skip when no printer is selected for this document.
             if (!SlipPrinter.Print(_db, SlipPrinter.SlipDocument(text),
                     "printer.receipt", "Satış fişi " + sale.ReceiptNumber + " (80mm)",
-                    true, "adisyon"))
+                    true, SlipPrinter.ReceiptPrinterName))
                 FileLogger.Write("Sale", "infoslip-skip", "Yazıcı seçilmedi, fiş basılmadı.");
         }
         catch (Exception ex)

@@ -105,14 +105,14 @@ public partial class ScaleView : UserControl
     {
         // Starts from the stored settings so the file-export fields survive; only the serial
         // fields are overwritten here.
-        var file = ScaleSettingsStore.Load() with
+        var settings = ScaleSettingsStore.Load() with
         {
             Enabled = EnabledBox.IsChecked == true,
             Brand = BrandBox.SelectedItem as string ?? "CAS ER JR",
             PortName = PortBox.SelectedItem as string ?? string.Empty,
             BaudRate = BaudBox.SelectedItem is int b ? b : 9600
         };
-        ScaleSettingsStore.Save(file);
+        ScaleSettingsStore.Save(settings);
         SerialStatus.Text = "Terazi bağlantı ayarları kaydedildi.";
     }
     private async void Test_Click(object sender, RoutedEventArgs e)

@@ -66,10 +66,10 @@ namespace EldaRen.App
             ShopPhone.Text = _db.Settings.Find("shop.phone")?.Value ?? string.Empty;
             // Görünüm
             ThemeBox.ItemsSource = new[] { "Sistem", "Açık", "Koyu" };
-            ThemeBox.SelectedItem = (Find("theme.mode") ?? "SYSTEM") switch
+            ThemeBox.SelectedItem = (Find("theme.mode") ?? ThemeService.SystemMode) switch
             {
-                "LIGHT" => "Açık",
-                "DARK" => "Koyu",
+                ThemeService.Light => "Açık",
+                ThemeService.Dark => "Koyu",
                 _ => "Sistem"
             };
 
@@ -150,12 +150,12 @@ namespace EldaRen.App
             if (!IsLoaded) return;
             var mode = (ThemeBox.SelectedItem as string) switch
             {
-                "Açık" => "LIGHT",
-                "Koyu" => "DARK",
-                _ => "SYSTEM"
+                "Açık" => ThemeService.Light,
+                "Koyu" => ThemeService.Dark,
+                _ => ThemeService.SystemMode
             };
             Set("theme.mode", mode);
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
             ThemeService.Apply(mode);
         }
 
@@ -168,7 +168,7 @@ namespace EldaRen.App
                 Set("receipt.header", ReceiptHeader.Text.Trim());
                 Set("receipt.footer", ReceiptFooter.Text.Trim());
                 Set("receipt.type", ReceiptTypeBox.SelectedIndex == 1 ? "INFO" : "FISCAL");
-                ((DbContext)_db).SaveChanges();
+                _db.SaveChanges();
                 MessageBox.Show("Perakende ayarları kaydedildi.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex) { FileLogger.Write("App", "retail-save-error", ex.ToString()); MessageBox.Show("Kaydedilemedi.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning); }
@@ -324,7 +324,7 @@ namespace EldaRen.App
             {
                 OkcSettingsStore.Save(ReadOkc());
                 Set("pos.terminal_no", TerminalNo.Text.Trim());
-                ((DbContext)_db).SaveChanges();
+                _db.SaveChanges();
                 OkcStatus.Text = "ÖKC ayarları kaydedildi.";
                 FileLogger.Write("Okc", "settings-save", $"ÖKC ayarları güncellendi (etkin={OkcEnabled.IsChecked}).");
             }
@@ -400,7 +400,7 @@ namespace EldaRen.App
                 Set("shop.name", ShopName.Text.Trim());
                 Set("shop.address", ShopAddress.Text.Trim());
                 Set("shop.phone", ShopPhone.Text.Trim());
-                ((DbContext)_db).SaveChanges();
+                _db.SaveChanges();
                 MessageBox.Show("İşletme bilgileri kaydedildi.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex) { FileLogger.Write("App", "shop-save-error", ex.ToString()); MessageBox.Show("Kaydedilemedi.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning); }
@@ -428,7 +428,7 @@ namespace EldaRen.App
                 return;
             }
             Set("backup.auto_days", days.ToString());
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
         }
 
         private void Integrity_Click(object sender, RoutedEventArgs e)
@@ -455,7 +455,7 @@ namespace EldaRen.App
             }
             Set("garson.api_enabled", GarsonApiEnabled.IsChecked == true ? "1" : "0");
             Set("garson.api_port", port.ToString());
-            ((DbContext)_db).SaveChanges();
+            _db.SaveChanges();
             MessageBox.Show("Garson API ayarı kaydedildi. Değişiklik yeniden başlatınca uygulanır.",
                 "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Information);
         }

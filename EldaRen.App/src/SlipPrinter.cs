@@ -33,7 +33,7 @@ public static class SlipPrinter
         var shop = !string.IsNullOrEmpty(headerRaw)
             ? headerRaw
             : (db.Settings.Find("shop.name")?.Value?.Trim() is { Length: > 0 } n ? n : "QuaveVel Eko");
-        var text = ReceiptTextBuilder.Build(
+        return ReceiptTextBuilder.Build(
             sale,
             shopName: shop,
             shopAddress: db.Settings.Find("shop.address")?.Value,
@@ -42,7 +42,6 @@ public static class SlipPrinter
             okcEnabled: !infoMode,
             okcDocumentNo: fiscalDocNo,
             footerMessage: db.Settings.Find("receipt.footer")?.Value?.Trim());
-        return text;
     }
 
     /// <param name="preferredQueueName">Önce denenecek yazıcı adı; bulunursa

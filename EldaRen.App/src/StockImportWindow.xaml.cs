@@ -143,16 +143,16 @@ public partial class StockImportWindow : Window
         // mappings are dropped first so _map never holds duplicates in either direction.
         var (key, colIdx) = tag;
         // Eski eşleme(ler)i temizle
-        foreach (var kv in _map.Where(kv => kv.Value == colIdx).Select(kv => kv.Key).ToList())
+        foreach (var staleKey in _map.Where(kv => kv.Value == colIdx).Select(kv => kv.Key).ToList())
         {
-            _map.Remove(kv);
+            _map.Remove(staleKey);
         }
         if (key is not null)
         {
             // Aynı alanın önceki eşlemesi varsa kaldır (tek alana tek kolon)
-            foreach (var kv in _map.Where(kv => kv.Key == key).Select(kv => kv.Key).ToList())
+            foreach (var staleKey in _map.Where(kv => kv.Key == key).Select(kv => kv.Key).ToList())
             {
-                _map.Remove(kv);
+                _map.Remove(staleKey);
             }
             _map[key] = colIdx;
         }

@@ -91,7 +91,7 @@ public partial class TouchNumberDialog : System.Windows.Window
         }
         else
         {
-            var digit = key == "00" ? "00" : key; // çift sıfır tek basışta
+            var digit = key; // çift sıfır tek basışta
             // A leading "00" on a fresh or zero buffer just leaves "0", so no run of leading zeros
             // builds up.
             if (!_password && (_fresh || _buffer == "0"))

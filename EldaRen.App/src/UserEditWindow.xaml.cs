@@ -78,9 +78,9 @@ public partial class UserEditWindow : Window
     private void ApplyRoleRule()
     {
         // Accepts both the stored code and the display label, since either can be in the list.
-        var adminRole = RoleBox.SelectedItem as string is "ADMIN" or "YÖNETİCİ";
-        foreach (var cb in _permBoxes.Values) cb.IsEnabled = !adminRole;
-        PermNote.Text = adminRole
+        var isAdmin = RoleBox.SelectedItem as string is "ADMIN" or "YÖNETİCİ";
+        foreach (var cb in _permBoxes.Values) cb.IsEnabled = !isAdmin;
+        PermNote.Text = isAdmin
             ? "Yönetici tüm menüleri görür."
             : "Kasiyere işaretli menüler açılır (hiçbiri işaretli değilse tümü).";
     }
