@@ -268,27 +268,14 @@ public partial class RestaurantView : UserControl
     /// Reserve and unreserve show validation errors to the user; any other exception is logged
     /// and reported with a warning.
     /// </summary>
-    private async void Reserve_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: int tableId }) return;
-        try { await _service.SetTableStatusAsync(tableId, "RESERVED"); await RenderTablesAsync(); }
-        catch (EkoValidationException ex)
-        {
-            System.Windows.MessageBox.Show(ex.Message, "QuaveVel Eko",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
-        }
-        catch (Exception ex)
-        {
-            FileLogger.Write("Restaurant", "reserve-error", ex.ToString());
-            System.Windows.MessageBox.Show("Masa durumu değiştirilemedi.", "QuaveVel Eko",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-        }
-    }
+    private async void Reserve_Click(object sender, RoutedEventArgs e) => await SetMenuTableStatusAsync(sender, "RESERVED");
 
-    private async void Unreserve_Click(object sender, RoutedEventArgs e)
+    private async void Unreserve_Click(object sender, RoutedEventArgs e) => await SetMenuTableStatusAsync(sender, "EMPTY");
+
+    private async Task SetMenuTableStatusAsync(object sender, string status)
     {
         if (sender is not MenuItem { Tag: int tableId }) return;
-        try { await _service.SetTableStatusAsync(tableId, "EMPTY"); await RenderTablesAsync(); }
+        try { await _service.SetTableStatusAsync(tableId, status); await RenderTablesAsync(); }
         catch (EkoValidationException ex)
         {
             System.Windows.MessageBox.Show(ex.Message, "QuaveVel Eko",
