@@ -178,28 +178,16 @@ public partial class QuickGroupsWindow
         }
     }
 
-    private async void ItemUp_Click(object sender, System.Windows.RoutedEventArgs e)
-    {
-        if ((ItemList.SelectedItem as dynamic)?.ItemId is not int id) return;
-        // true moves the item up, false moves it down.
-        try
-        {
-            await _service.MoveItemAsync(id, true);
-            await RefreshItemsAsync();
-        }
-        catch (Exception ex)
-        {
-            FileLogger.Write("QuickSale", "item-move-error", ex.ToString());
-            MessageBox.Show("İşlem tamamlanamadı.", "QuaveVel Eko", MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
-    }
+    private async void ItemUp_Click(object sender, System.Windows.RoutedEventArgs e) => await MoveSelectedItemAsync(true);
 
-    private async void ItemDown_Click(object sender, System.Windows.RoutedEventArgs e)
+    private async void ItemDown_Click(object sender, System.Windows.RoutedEventArgs e) => await MoveSelectedItemAsync(false);
+
+    private async Task MoveSelectedItemAsync(bool up)
     {
         if ((ItemList.SelectedItem as dynamic)?.ItemId is not int id) return;
         try
         {
-            await _service.MoveItemAsync(id, false);
+            await _service.MoveItemAsync(id, up);
             await RefreshItemsAsync();
         }
         catch (Exception ex)
