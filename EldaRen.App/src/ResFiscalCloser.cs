@@ -57,8 +57,7 @@ public static class ResFiscalCloser
                     if (covered.Count == 0 || coveredTotal + 0.01m < pendingTotal)
                         return new CloseResult(false, "Fişlenecek kalem eşleşmedi. Cihazdan durumu kontrol edin; tekrar denemeyin.");
 
-                    var productIds = covered.Select(l => l.ProductId).OfType<int>().Distinct().ToList();
-                    var taxes = await db.Products.AsNoTracking().Where(p => productIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.TaxRate);
+                    var taxes = await ResFiscalSender.TaxRatesAsync(db, covered);
                     var receipt = new OkcReceipt(order.OrderNo, DateTime.Now,
                         covered.Select(l => new OkcReceiptLine(l.Name, l.Qty, l.Price, l.ProductId is int pid && taxes.TryGetValue(pid, out var r) ? r : 20m, Math.Round(l.Qty * l.Price, 2))).ToList(),
                         pending.Select(p => new OkcReceiptPayment(p.Method, p.Amount)).ToList(), coveredTotal, order.WaiterName);

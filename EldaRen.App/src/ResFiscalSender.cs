@@ -38,6 +38,13 @@ public static class ResFiscalSender
             && (okc.Brand == "HUGIN" || okc.Brand == "INPOS");
     }
 
+    /// <summary>VAT rate of each product on the lines, inactive products included.</summary>
+    internal static Task<Dictionary<int, decimal>> TaxRatesAsync(EkoDbContext db, IEnumerable<PayLine> lines)
+    {
+        var ids = lines.Select(l => l.ProductId).OfType<int>().Distinct().ToList();
+        return db.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.TaxRate);
+    }
+
     /// <summary>
     /// Bir adisyonun ödemesi için ÖKC'ye SATIŞ fişi gönderir. Mali fiş
     /// kapalıysa başarılı sayılır; hata olursa istisna fırlatmaz, sonucu
@@ -63,8 +70,7 @@ public static class ResFiscalSender
             }
 
             // An unknown or null ProductId line falls back to the 20% rate.
-            var taxes = await db.Products.AsNoTracking()
-                .ToDictionaryAsync(p => p.Id, p => p.TaxRate);
+            var taxes = await TaxRatesAsync(db, lines);
             // Each line total is rounded on its own, but the receipt total rounds the unrounded
             // sum. They can differ: two lines of 0.335 give 0.34 + 0.34 = 0.68 for the lines, but
             // a total of 0.67.
