@@ -401,13 +401,26 @@ public static class EkoDatabase
             File.Copy(AppPaths.DatabaseFile, emergency, overwrite: true);
         }
         // Pooled connections keep the database file open; clearing the pools lets File.Copy
-        // replace it. The -wal and -shm files beside the database are not touched here.
+        // replace it.
         SqliteConnection.ClearAllPools();
         // Tutamaç sızıntısı/kilitleme: çalışan tüm bağlantıları bırak, dosyayı serbest bırak
         GC.Collect();
         // The emergency copy above is taken before this overwrite, so a restore from a bad backup
-        // file can still be undone by hand from that copy.
-        File.Copy(backupFile, AppPaths.DatabaseFile, overwrite: true);
+        // file can still be undone by hand from that copy. A readable file is overwritten through
+        // SQLite's backup under its locks, so frames that another connection still holds in the
+        // -wal file are not replayed onto the restored data; a file SQLite cannot read is copied over.
+        try
+        {
+            using var source = new SqliteConnection($"Data Source={backupFile};Mode=ReadOnly;Pooling=False");
+            using var target = new SqliteConnection($"Data Source={AppPaths.DatabaseFile};Pooling=False");
+            source.Open();
+            target.Open();
+            source.BackupDatabase(target);
+        }
+        catch (SqliteException ex) when (ex.SqliteErrorCode is SQLitePCL.raw.SQLITE_NOTADB or SQLitePCL.raw.SQLITE_CORRUPT)
+        {
+            File.Copy(backupFile, AppPaths.DatabaseFile, overwrite: true);
+        }
         FileLogger.Write("Database", "restore", $"Geri yüklendi: {backupFile} (önceki: {emergency})");
     }
 }

@@ -67,9 +67,19 @@ public class DatabaseTests : DbTest
         var backup = Assert.Single(Directory.GetFiles(AppPaths.BackupDir));
         Assert.True(DateTime.TryParse(Db.Settings.AsNoTracking().Single(s => s.Key == "backup.last_auto").Value, out _));
 
+        // Another program (the waiter API) still reads the file, so the row written after its read
+        // began stays in the -wal file through the restore.
+        var other = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={AppPaths.DatabaseFile};Pooling=False");
+        other.Open();
+        using (var read = other.CreateCommand())
+        {
+            read.CommandText = "BEGIN; SELECT COUNT(*) FROM Categories;";
+            read.ExecuteScalar();
+        }
         Db.Categories.Add(new Category { Code = "B", Name = "Sonra" });
         Db.SaveChanges();
         EkoDatabase.Restore(backup);
+        other.Dispose();
         // The program shuts down after a restore; its open context goes with it.
         Db.Dispose();
 
