@@ -157,13 +157,15 @@ public partial class PaymentWindow
     /// <summary>
     /// The limit is reduced if a larger discount shrank the payable. The box edited last stays
     /// fixed and the other of cash/card takes the rest. Example: payable 100, other 10, limit 20,
-    /// card entered 30 gives cash 40. Other and limit are never adjusted here.
+    /// card entered 30 gives cash 40. A fixed card above what is left is reduced to it, as the
+    /// limit is; other is never adjusted here.
     /// </summary>
     private void Balance()
     {
         decimal payable = Payable();
         if (_limit > payable) _limit = payable;
         decimal b = Math.Max(0, payable - _other - _limit);
+        if (_lastBox == "card" && _card > b) _card = b;
         if (_lastBox == "card")
             _cash = MoneyCalculationService.Round(Math.Max(0, b - _card));
         else

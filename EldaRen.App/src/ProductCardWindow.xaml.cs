@@ -206,14 +206,15 @@ public partial class ProductCardWindow : Window
     }
 
     /// <summary>
-    /// The current culture is tried first, then the invariant one, as on the customer card. An
-    /// empty box counts as 0.
+    /// The current culture without group separators is tried first, then the invariant one, then
+    /// the grouped current culture, as on the customer card. An empty box counts as 0.
     /// </summary>
     private static decimal ParseNumber(string text, string label)
     {
         if (string.IsNullOrWhiteSpace(text)) return 0m;
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var value)
-            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value)
+            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
+            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
             return value;
         throw new EkoValidationException(label + " sayı olmalı.");
     }

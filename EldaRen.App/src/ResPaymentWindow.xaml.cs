@@ -164,12 +164,13 @@ public partial class ResPaymentWindow : Window
     }
 
     /// <summary>
-    /// Tries the current culture first, then the invariant one, so both "12,50" and "12.50" are
-    /// accepted.
+    /// Tries the current culture without group separators first, then the invariant one, so both
+    /// "12,50" and "12.50" are accepted; a grouped "1.250,00" is read last.
     /// </summary>
     private static bool TryParse(string? text, out decimal value)
-        => decimal.TryParse((text ?? string.Empty).Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value)
-           || decimal.TryParse((text ?? string.Empty).Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value);
+        => decimal.TryParse((text ?? string.Empty).Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value)
+           || decimal.TryParse((text ?? string.Empty).Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value)
+           || decimal.TryParse((text ?? string.Empty).Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value);
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
 }

@@ -773,6 +773,7 @@ public partial class SaleView : UserControl
         if (System.Windows.MessageBox.Show("Sepet temizlensin mi?", "QuaveVel Eko",
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         _cart.Clear();
+        _cartDiscount = 0;
         if (_returnMode) SetReturnMode(false);
         ClearCustomer();
         RefreshTotals();

@@ -280,9 +280,9 @@ namespace EldaRen.App
                 // Saves right away. Because of this the imported values, together with the INPOS
                 // fields already in the form, are persisted without a separate Save click.
                 OkcSave_Click(sender, e);
-                // OkcSave_Click catches its own errors and writes a failure into OkcStatus. This
-                // line runs afterwards and overwrites that message, so a failed save can still
-                // show as saved here.
+                // OkcSave_Click catches its own errors and writes a failure into OkcStatus, which
+                // then stays shown.
+                if (OkcStatus.Text == "Kaydedilemedi.") return;
                 OkcStatus.Text = $"Aktarıldı: {chosen.DeviceName} ({chosen.Brand}, SN:{chosen.SerialNo}) — kaydedildi.";
                 FileLogger.Write("Okc", "import", "QuaveVel'tan aktarıldı: " + chosen.Brand + " " + chosen.SerialNo);
             }

@@ -124,8 +124,9 @@ public partial class StockCountWindow : Window
         }
         try
         {
-            if (!decimal.TryParse(QtyBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var qty)
-                && !decimal.TryParse(QtyBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out qty))
+            if (!decimal.TryParse(QtyBox.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var qty)
+                && !decimal.TryParse(QtyBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out qty)
+                && !decimal.TryParse(QtyBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out qty))
                 throw new EkoValidationException("Miktar sayı olmalı.");
             await _service.AddOrIncrementAsync(count.Id, productId, qty);
             // The list's line count changes too, so the whole list is read again.
