@@ -165,9 +165,11 @@ public partial class PaymentWindow
         decimal payable = Payable();
         if (_limit > payable) _limit = payable;
         decimal b = Math.Max(0, payable - _other - _limit);
-        if (_lastBox == "card" && _card > b) _card = b;
         if (_lastBox == "card")
+        {
+            if (_card > b) _card = b;
             _cash = MoneyCalculationService.Round(Math.Max(0, b - _card));
+        }
         else
             _card = MoneyCalculationService.Round(Math.Max(0, b - _cash));
     }
